@@ -1,0 +1,64 @@
+sealed partial class Vasip2Window : System.Windows.Forms.Form
+{
+    async System.Threading.Tasks.Task VerifyChrome(System.Collections.Generic.Dictionary<string, object> checks)
+    {
+        // The setup is captured before any control is changed so the final restore can put the
+        // user's own choices back after the exports.
+        await Script("window.__exportOriginal=VasiSession.capture()", 5000);
+        var layout = await Script(@"(() => {
+            const $=id=>document.getElementById(id),sameRow=(a,b)=>Math.abs($(a).getBoundingClientRect().top-$(b).getBoundingClientRect().top)<1;
+            return {fourGraphDesigns:document.querySelectorAll('[data-graph-design]').length===4,noAboveGraphMenu:!document.querySelector('.graph-options'),parameterSourceSpeciesPaired:sameRow('dataset','species'),confidenceAlgorithmPaired:sameRow('seFactor','uncertaintyMethod'),sourcesStepPaired:sameRow('band','tableStep'),controlHints:!!$('seFactor').title&&!!$('uncertaintyMethod').title};
+        })()", 5000);
+        var parsed = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(layout);
+        // Layout results are merged into the caller's dictionary, so a key already present is
+        // overwritten.
+        foreach (var entry in parsed) checks[entry.Key] = entry.Value;
+
+        var pdfOk = true;
+        // Only these three unit and theme pairs are exported; each pair writes its own SVG and PDF
+        // files named after it.
+        var pairs = new[] { new[] { "absolute", "light" }, new[] { "absolute", "dark" }, new[] { "relative", "dark" } };
+        for (var i = 0; i < pairs.Length; i++)
+        {
+            var pair = pairs[i];
+            // The change event is dispatched so the page redraws in deviations mode before the
+            // print sheet is prepared in the chosen theme.
+            await Script("document.getElementById('graphExplanation').checked=false;document.getElementById('errorUnits').value=" + json.Serialize(pair[0]) + ";document.getElementById('graphMode').value='deviations';document.getElementById('graphMode').dispatchEvent(new Event('change',{bubbles:true}));VasipWorkspace.preparePrint(" + json.Serialize(pair[1]) + ")", 5000);
+            var prefix = workspaceVerificationPath + "." + pair[0] + "-" + pair[1];
+            System.IO.File.WriteAllText(prefix + ".svg", json.Deserialize<string>(await Script("document.getElementById('graphPrintSheet').innerHTML", 5000)));
+            var settings = view.CoreWebView2.Environment.CreatePrintSettings();
+            settings.ShouldPrintBackgrounds = true;
+            settings.ShouldPrintHeaderAndFooter = false;
+            // Printing runs before the accumulator on purpose, so every pair still prints after an
+            // earlier failure; one failed PDF makes the whole check false.
+            pdfOk = await view.CoreWebView2.PrintToPdfAsync(prefix + ".pdf", settings) && pdfOk;
+        }
+        checks["pdfGraphFormats"] = pdfOk;
+        // The raster work runs in the page without being awaited here, and completion or error is
+        // signalled through flags that are polled next.
+        await Script(@"window.__rasterDone=false;window.__rasterError='';(async()=>{window.__rasters={};for(const format of ['png','jpeg']){const blob=await VasipWorkspace.graphRaster(format);window.__rasters[format]=await new Promise((resolve,reject)=>{const reader=new FileReader();reader.onload=()=>resolve(reader.result);reader.onerror=reject;reader.readAsDataURL(blob);});}window.__rasterDone=true;})().catch(error=>{window.__rasterError=error.message;window.__rasterDone=true;})", 5000);
+        checks["rasterCompleted"] = await WaitForDom("window.__rasterDone===true", 200);
+        var rasters = json.Deserialize<System.Collections.Generic.Dictionary<string, string>>(await Script("window.__rasters", 5000));
+        foreach (var format in new[] { "png", "jpeg" })
+        {
+            var ok = false;
+            if (rasters != null && rasters.ContainsKey(format))
+            {
+                // Only the part after the first comma of the data URL is base64 image data.
+                var bytes = System.Convert.FromBase64String(rasters[format].Substring(rasters[format].IndexOf(',') + 1));
+                using (var stream = new System.IO.MemoryStream(bytes))
+                using (var image = System.Drawing.Image.FromStream(stream))
+                    ok = image.Width == 1600 && image.RawFormat.Guid == (format == "png" ? System.Drawing.Imaging.ImageFormat.Png.Guid : System.Drawing.Imaging.ImageFormat.Jpeg.Guid);
+                // The bytes are saved whether or not the width and format check passed; a JPEG is
+                // written with the .jpg extension.
+                System.IO.File.WriteAllBytes(workspaceVerificationPath + ".saved." + (format == "jpeg" ? "jpg" : format), bytes);
+            }
+            checks["save" + format.ToUpperInvariant()] = ok;
+        }
+        // Restoring returns a promise, so a flag is set when it resolves and waited on below.
+        await Script("window.__exportRestored=false;VasiSession.restore(window.__exportOriginal).then(()=>window.__exportRestored=true)", 5000);
+        checks["exportSetupRestored"] = await WaitForDom("window.__exportRestored===true", 100);
+    }
+
+    async void BeginRestartDisplay() => await RestartDisplay();
+}
