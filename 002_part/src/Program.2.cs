@@ -12,7 +12,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 internal sealed partial class Vasip2Window : Form {
-    async Task RunWorkspaceVerificationAsync() {
+    async Task VerifySession() {
         // The write phase sets the window, zoom and inputs so a later read phase can confirm they
         // came back; any other phase value is rejected.
         if (sessionPhase == "write") {
@@ -33,7 +33,7 @@ internal sealed partial class Vasip2Window : Form {
         checks["ready"] = Convert.ToBoolean(checks["ready"]) && Convert.ToBoolean(checks["window"]) && (sessionPhase != "read" || Convert.ToBoolean(checks["restored"])); checks["phase"] = sessionPhase; File.WriteAllText(sessionVerificationPath, json.Serialize(checks));
     }
 
-    async Task RunWorkflowVerificationAsync(Dictionary<string,object> checks) {
+    async Task VerifyPaneReport(Dictionary<string,object> checks) {
         await Script("window.__reportCopyDone=false;VasipReport.copy().then(ok=>{window.__reportCopyOK=ok;window.__reportCopyDone=true;})", 5000);
         // copy() resolves asynchronously, so the done flag is polled before the result is read.
         checks["reportClipboardDone"] = await WaitForDom("window.__reportCopyDone===true",300); checks["reportClipboardOK"] = await Script("window.__reportCopyOK===true", 5000)=="true";

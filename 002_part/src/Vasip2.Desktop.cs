@@ -231,6 +231,7 @@ recoveryPanel = new Panel { Dock = DockStyle.Fill, BackColor = this.BackColor, P
 FlowLayoutPanel layout = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
 Label text = new Label { AutoSize = true, MaximumSize = new Size(Math.Max(400, ClientSize.Width - 80), 0), Text = "VASIP 2 could not finish starting.\n\n" + message + "\n\nYour saved project and session have not been reset. Startup details are in " + startupLog };
 Button retry = new Button { AutoSize = true, Text = "Retry display", Font = interfaceFont };
+retry.Click += async delegate { await RetryReadyDisplayAsync(); };
 layout.Controls.Add(text);
 layout.Controls.Add(retry);
 recoveryPanel.Controls.Add(layout);
@@ -485,7 +486,7 @@ this.view.Dispose();
 this.interfaceFont.Dispose();
 }
 
-private void NavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs e)
+private void FirstNavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs e)
 {
 if (Uri.TryCreate(e.Uri, UriKind.Absolute, out Uri uri) && uri.Scheme == "https" && uri.Host == "vasip2.local")
 {

@@ -1,6 +1,6 @@
 sealed partial class Vasip2Window : System.Windows.Forms.Form
 {
-    async System.Threading.Tasks.Task VerifyChrome(System.Collections.Generic.Dictionary<string, object> checks)
+    async System.Threading.Tasks.Task VerifyGraphExports(System.Collections.Generic.Dictionary<string, object> checks)
     {
         // The setup is captured before any control is changed so the final restore can put the
         // user's own choices back after the exports.

@@ -491,22 +491,6 @@ internal sealed partial class Vasip2Window : Form
         }
     }
 
-    private async Task RefreshMenuState()
-    {
-        string raw = await view.CoreWebView2.ExecuteScriptAsync(
-            "(function(){var v=document.getElementById('exportSvg'),c=document.getElementById('exportCsv'),s=document.getElementById('saveProject');return JSON.stringify({function:typeof window.vasip2SaveWorkspaceView==='function',formal:typeof window.vasip2SaveFittedPlot==='function'&&typeof window.vasip2ImportDataset==='function'&&typeof window.vasip2LoadReportProject==='function',text:document.body&&/Load VASIP-2/.test(document.body.innerText||''),version:document.querySelector('.version')?document.querySelector('.version').textContent:'missing'})})()");
-        var state = json.Deserialize<Dictionary<string, object>>(
-            json.Deserialize<string>(raw));
-        // This throws only when both capability checks are false.
-        if (!Convert.ToBoolean(state["function"]) &&
-            !Convert.ToBoolean(state["formal"]))
-            throw new InvalidOperationException(
-                "Current=" + state["version"] +
-                ", editor=" + state["text"]);
-        // SVG and CSV export follow the "formal" capability; saving follows "function".
-        ApplyMenuState(new Dictionary<string, object> {
-            { "canSvg", Convert.ToBoolean(state["formal"]) }, { "canCsv", Convert.ToBoolean(state["formal"]) }, { "canSave", Convert.ToBoolean(state["function"]) } });
-    }
     private async Task ImportFile(string kind)
     {
         using (var dialog = new OpenFileDialog {

@@ -13,10 +13,10 @@ internal sealed partial class Vasip2Window : Form {
     /// Passes only when every named layout check in the item is true; a missing key makes the
     /// indexer throw rather than count as a failure.
     /// </summary>
-    private bool dt(object item) {
+    private bool IsCleanFrame(object item) {
         // Serializing and reading back turns any object shape into a key lookup.
         var row = json.Deserialize<Dictionary<string, object>>(json.Serialize(item));
-        return new[] {"centered", "noOverlap", "captionButtons", "citationLinkHit", "draggable", "childForwardsTitle", "childReceivesLink", "blankMarginDraggable"}.All(key => Convert.ToBoolean(row[key]));
+        return new[] {"noteCentered", "noteFits", "buttonsReady", "linkClickable", "titleDraggable", "bannerTitleTransparent", "bannerLinkClickable", "noteDraggable"}.All(key => Convert.ToBoolean(row[key]));
     }
     private static bool dx(bool value) { return value; }
 }

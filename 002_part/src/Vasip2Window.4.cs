@@ -101,7 +101,7 @@ internal sealed partial class Vasip2Window : Form
             LogStartup("Saved session read");
             if (!startMinimized) RestoreNativeWindow();
             if (!System.IO.File.Exists(System.IO.Path.Combine(contentRoot, "app", "VASIP-2.html"))) throw new System.IO.FileNotFoundException("The www folder is missing. Extract the entire desktop ZIP before opening VASIP 2.exe.");
-            string profilePath = profileFolder ?? System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VASIP2", "WebView2");
+            string profilePath = root;
             CoreWebView2Environment environment = await Deadline(CoreWebView2Environment.CreateAsync(userDataFolder: profilePath), 12000, "Creating display environment");
             if (IsDisposed || generation != displayGeneration) return;
             LogStartup("Display environment ready");

@@ -23,7 +23,7 @@ internal sealed partial class Vasip2Window : Form {
     Controls.Remove(view); view.Dispose();
     // The new view is placed at child index 0 so it stays in front of the other docked controls.
     var fresh=new WebView2{Dock=DockStyle.Fill};view=fresh;Controls.Add(view);Controls.SetChildIndex(view,0);
-    status.Text="Restarting display…";await Initialize();
+    status.Text="Restarting display…";await InitializeWebView();
   }
   async Task RecordNativeAction(string label) {
     // Page-side recording is used only once the verified home page is loaded; otherwise, or if the
@@ -37,7 +37,7 @@ internal sealed partial class Vasip2Window : Form {
     }
     AppendNativeActivity(label,null);
   }
-  async void SaveLog() {
+  async void ExportActivity() {
     try {
       using(SaveFileDialog dialog=new SaveFileDialog()) {
         dialog.Title="Save complete activity history";dialog.Filter="Activity journal (JSON Lines)|*.jsonl";dialog.FileName="VASIP-2-activity.jsonl";
@@ -71,7 +71,7 @@ internal sealed partial class Vasip2Window : Form {
       }
     } catch(Exception ex){status.Text="Graph print failed: "+ex.Message;}
   }
-  async void SwitchSession(string uri) {
+  async void Navigate(string uri) {
     if(view.CoreWebView2==null) return;
     try {
       // Navigation happens only after the save succeeds; a failed save keeps the current session
@@ -82,7 +82,7 @@ internal sealed partial class Vasip2Window : Form {
       status.Text="Session could not be saved: "+ex.Message;
     }
   }
-  async Task Command(string id) {
+  async Task ClickControl(string id) {
     if(view.CoreWebView2==null) return;
     if(view.Source.AbsoluteUri!=Home) {
       // Commands issued away from the home page are held in pendingControl and sent after

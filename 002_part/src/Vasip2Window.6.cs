@@ -12,7 +12,7 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
 internal sealed partial class Vasip2Window : Form {
-    async void View_NavigationCompleted(object sender,CoreWebView2NavigationCompletedEventArgs e){
+    async void Loaded(object sender,CoreWebView2NavigationCompletedEventArgs e){
         // Events from an earlier web view, or after startup failed or the form was disposed, are
         // ignored.
         if(startupFailed || IsDisposed || sender!=view.CoreWebView2)return;
@@ -72,7 +72,7 @@ if(!Convert.ToBoolean(checks["ready"])){Fail("The S-curves interface failed an i
         // Each pending request is cleared before it runs, so a reload during the awaited call
         // cannot run it twice.
         if(pendingControl!=null){string control=pendingControl;pendingControl=null;await ClickControl(control);}
-        if(pendingImport!=null){string path=pendingImport;pendingImport=null;await ImportFile(path);}
+        if(pendingImport!=null){string path=pendingImport;pendingImport=null;await Import(path);}
         // A session error takes priority over every ready message; the restored note appears only
         // when saving is on and a session was actually restored.
         status.Text=Convert.ToString(checks["sessionError"])!=""?Convert.ToString(checks["sessionError"]):sessionEnabled?"Ready — "+(Convert.ToBoolean(checks["sessionRestored"])?"last session restored · ":"")+"changes saved automatically on this computer":"Ready — diagnostic instance";

@@ -6,13 +6,13 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 internal sealed partial class Vasip2Window : Form {
-    private async Task RenderReportImmediately() {
+    private async Task VerifyCaption() {
         const int HTBOTTOMRIGHT = 17;
         const int WM_SYSCOMMAND = 0x0112;
         const int SC_RESTORE = 0xF120;
         const int MinimizeButton = 0;
         const int MaximizeButton = 1;
-        string scene = await Script("JSON.stringify(vasiCurveSession.capture())", 5000);
+        string scene = await Script("JSON.stringify(VasiSession.capture())", 5000);
         // RestoreBounds is read before forcing Normal, so the pre-test placement is recovered
         // later even if the window started maximized or minimized.
         Rectangle original = RestoreBounds;
@@ -53,7 +53,7 @@ internal sealed partial class Vasip2Window : Form {
         await copyrightBanner.ActivateCitation();
         bool citationLink = await Script("VasipWorkspace.view", 5000) == json.Serialize("cite");
         string beforeReset = scene;
-        string afterReset = await Script("JSON.stringify(vasiCurveSession.capture())", 5000);
+        string afterReset = await Script("JSON.stringify(VasiSession.capture())", 5000);
         bool reset = beforeReset == afterReset;
         bool clean = frames.All(IsCleanFrame);
         // The report is accepted only when every check passes.
@@ -67,7 +67,7 @@ internal sealed partial class Vasip2Window : Form {
     /// <summary>
     /// The button mask is empty only on release, and clickCount is 1 only on press.
     /// </summary>
-    private async Task Input(string type, double x, double y) {
+    private async Task DispatchDragMouse(string type, double x, double y) {
         await view.CoreWebView2.CallDevToolsProtocolMethodAsync("Input.dispatchMouseEvent",
             json.Serialize(new {
                 type, x, y, button = "left",

@@ -12,7 +12,7 @@ using Microsoft.Web.WebView2.WinForms;
 
 internal sealed partial class Vasip2Window : Form
 {
-    private async Task VerifyLiveReferenceDragAsync()
+    private async Task VerifyReferenceDrag()
     {
         // Installs a page-side probe before any mouse input, then returns 19 screen points from
         // (age 50, height 13.83) to (80, 24). With i = 18, 50 + 18*30/18 = 80 and 13.83 + 18*(24 -

@@ -141,16 +141,16 @@ internal sealed partial class Vasip2Window : Form {
         ToolStripMenuItem viewMenu = new ToolStripMenuItem("&View");
         viewMenu.DropDownItems.Add(Item("&S-curves", Keys.Control | Keys.Home, delegate { Navigate(Home); }));
         // Save before reloading so the page state in the session is not lost by the reload.
-        viewMenu.DropDownItems.Add(Item("&Reload", Keys.F5, async delegate { await SaveSessionNowAsync(); view.CoreWebView2.Reload(); }));
+        viewMenu.DropDownItems.Add(Item("&Reload", Keys.F5, async delegate { await SaveCurrentSession(); view.CoreWebView2.Reload(); }));
         // Zoom changes by 0.1 per step and stays within 0.6 to 2.0.
         viewMenu.DropDownItems.Add(Item("Zoom &in", Keys.Control | Keys.Oemplus, delegate { view.ZoomFactor=Math.Min(2.0, view.ZoomFactor+0.1); }));
         viewMenu.DropDownItems.Add(Item("Zoom &out", Keys.Control | Keys.OemMinus, delegate { view.ZoomFactor=Math.Max(0.6, view.ZoomFactor-0.1); }));
         viewMenu.DropDownItems.Add(Item("&Actual size", Keys.Control | Keys.D0, delegate { view.ZoomFactor=1.0; }));
         viewMenu.DropDownItems.Add(new ToolStripSeparator());
-        viewMenu.DropDownItems.Add(Item("Reset &pane sizes", Keys.None, async delegate { await WorkspaceCommand(null, "reset-layout"); await RefreshSessionFromView(); await SaveSessionNowAsync(); }));
+        viewMenu.DropDownItems.Add(Item("Reset &pane sizes", Keys.None, async delegate { await WorkspaceCommand(null, "reset-layout"); await RefreshSessionFromView(); await SaveCurrentSession(); }));
         // The appearance values are joined into a JSON string as they are, so they must not
         // contain quotes or backslashes.
-        viewMenu.DropDownItems.Add(Item("&Graphic interface…", Keys.None, async delegate { await RefreshSessionFromView(); AppearanceResult r = AppearanceDialog.Show(this, AppearanceStateFrom(lastSession)); if (r != null) { await WorkspaceCommand(null, "apply-appearance", "{\"palette\":\"" + r.Palette + "\",\"font\":\"" + r.Font + "\",\"size\":\"" + r.Size + "\",\"density\":\"" + r.Density + "\",\"motion\":\"" + r.Motion + "\"}"); await RefreshSessionFromView(); await SaveSessionNowAsync(); } }));
+        viewMenu.DropDownItems.Add(Item("&Graphic interface…", Keys.None, async delegate { await RefreshSessionFromView(); AppearanceResult r = AppearanceDialog.Show(this, AppearanceStateFrom(lastSession)); if (r != null) { await WorkspaceCommand(null, "apply-appearance", "{\"palette\":\"" + r.Palette + "\",\"font\":\"" + r.Font + "\",\"size\":\"" + r.Size + "\",\"density\":\"" + r.Density + "\",\"motion\":\"" + r.Motion + "\"}"); await RefreshSessionFromView(); await SaveCurrentSession(); } }));
         exportMenu = new ToolStripMenuItem("E&xport");
         exportMenu.DropDownItems.Add(CommandItem("&SVG…", "exportSvg"));
         exportMenu.DropDownItems.Add(CommandItem("&CSV…", "exportCsv"));
@@ -159,9 +159,9 @@ internal sealed partial class Vasip2Window : Form {
         string[][] importChoices = new string[][] { new string[] { "Matching .DEF + .LIM", "legacy" }, new string[] { "Observations (CSV)", "observations" }, new string[] { "Saved curve project", "project" } };
         // Copy the kind into a local variable for each pass so each delegate captures its own
         // value.
-        foreach (string[] choice in importChoices) { string kind = choice[1]; importMenu.DropDownItems.Add(Item(choice[0] + "…", Keys.None, delegate { ImportInto(kind); })); }
+        foreach (string[] choice in importChoices) { string kind = choice[1]; importMenu.DropDownItems.Add(Item(choice[0] + "…", Keys.None, delegate { Import(kind); })); }
         // Insert at index 1 so Load sits directly under Save project.
-        file.DropDownItems.Insert(1, Item("&Load project…", Keys.Control | Keys.O, delegate { Import(); }));
+        file.DropDownItems.Insert(1, Item("&Load project…", Keys.Control | Keys.O, delegate { Import("project"); }));
         ToolStripMenuItem help = new ToolStripMenuItem("&Help");
         help.DropDownItems.Add(Item("&User guide", Keys.F1, delegate { Navigate("https://vasip2.local/app/guide.html"); }));
         string[][] topics = new string[][] { new string[] { "Quick start", "quickstart" }, new string[] { "Inputs and graph", "controls" }, new string[] { "Error envelopes", "error-envelopes" }, new string[] { "Import, save and export", "importing" }, new string[] { "Graphic interface", "appearance" }, new string[] { "Publication citation and copyright", "citation" }, new string[] { "Scientific limits", "science" }, new string[] { "Troubleshooting", "troubleshooting" } };
@@ -178,7 +178,7 @@ internal sealed partial class Vasip2Window : Form {
         copyrightBanner.Font = interfaceFont; Controls.Add(copyrightBanner); Controls.SetChildIndex(menu, 0); Controls.SetChildIndex(view, 0);
         // If startup has not been verified within 45 seconds, show the failure state instead of
         // leaving a blank window.
-        startupTimer.Interval = 45000; startupTimer.Tick += delegate { startupTimer.Stop(); if (!verified) Fail("The desktop engine did not finish loading within 45 seconds."); }; Load += async delegate { await InitializeBrowser(); }; Shown += delegate { if (startMinimized) WindowState = FormWindowState.Minimized; };
+        startupTimer.Interval = 45000; startupTimer.Tick += delegate { startupTimer.Stop(); if (!verified) Fail("The desktop engine did not finish loading within 45 seconds."); }; Load += async delegate { await InitializeWebView(); }; Shown += delegate { if (startMinimized) WindowState = FormWindowState.Minimized; };
         FormClosing += SaveSessionOnClosing;
         FormClosed += delegate {
             startupTimer.Dispose();
