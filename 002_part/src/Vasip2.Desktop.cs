@@ -39,11 +39,9 @@ if (picture.Width != 1600 || picture.Height != 1600 || picture.RawFormat.Guid !=
 throw new InvalidDataException("The clipboard image must be the square inner graph.");
 }
 // The image is copied into a new Bitmap so the clipboard does not depend on the stream, which is
-// disposed at the end of this block.
-using (Bitmap bitmap = new Bitmap(picture))
-{
-Clipboard.SetImage(bitmap);
-}
+// disposed at the end of this block. The copy is not disposed: a clipboard that keeps a reference
+// rather than the pixels (Mono's) reads it later.
+Clipboard.SetImage(new Bitmap(picture));
 view.CoreWebView2.PostWebMessageAsJson(json.Serialize(new { type = "copy-graph-result", requestId = requestId, width = picture.Width, height = picture.Height }));
 }
 }
