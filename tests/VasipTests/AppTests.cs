@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Web.Script.Serialization;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Runs the built app with its own verification switches, each on a session folder of its own,
+/// and reads the result file it writes.
+/// </summary>
+public class AppTests : IDisposable
+{
+    internal static readonly string Root = FindRoot(), App = Path.Combine(Root, "002_part", "bin", "Debug", "VASIP 2.exe");
+    private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+    private readonly string folder = Path.Combine(Path.GetTempPath(), "vasip2-app-" + Guid.NewGuid().ToString("N"));
+
+    public AppTests() { Directory.CreateDirectory(folder); }
+    public void Dispose() { try { Directory.Delete(folder, true); } catch (IOException) { } }
+
+    private static string FindRoot()
+    {
+        var directory = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(directory, "VASIP2.slnx"))) directory = Path.GetDirectoryName(directory);
+        return directory;
+    }
+
+    /// <summary>
+    /// Runs an exe under Mono until it exits, or until <paramref name="done"/> holds, when the
+    /// app, which stays open after a plain --verify, is ended.
+    /// </summary>
+    internal static int Run(string exe, string workingDirectory, Func<bool> done, params string[] args)
+    {
+        var start = new ProcessStartInfo("mono", string.Join(" ", new[] { exe }.Concat(args).Select(a => "\"" + a + "\""))) { UseShellExecute = false, WorkingDirectory = workingDirectory };
+        start.EnvironmentVariables["MONO_IOMAP"] = "all";
+        using (var process = Process.Start(start))
+        {
+            var clock = Stopwatch.StartNew();
+            while (!process.WaitForExit(500))
+            {
+                if (clock.ElapsedMilliseconds > 180000) { process.Kill(); throw new TimeoutException(exe + " did not finish."); }
+                if (done != null && done()) { Thread.Sleep(1000); process.Kill(); process.WaitForExit(); return 0; }
+            }
+            return process.ExitCode;
+        }
+    }
+
+    /// <summary>
+    /// Starts the app with one switch that takes the result path, its session file and its own
+    /// browser profile, and returns the result it wrote.
+    /// </summary>
+    private Dictionary<string, object> Verify(string name, string option, params string[] more)
+    {
+        string result = Path.Combine(folder, name + ".json");
+        var args = new List<string> { option, result, "--session-file", Path.Combine(folder, "session.json"), "--profile-dir", Path.Combine(folder, "profile") };
+        args.AddRange(more);
+        Run(App, Path.GetDirectoryName(App), () => File.Exists(result + ".svg"), args.ToArray());
+        Assert.True(File.Exists(result), name + " wrote no result");
+        return Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(result));
+    }
+
+    private static void Ready(Dictionary<string, object> checks, string key = "ready")
+    {
+        Assert.True(checks.ContainsKey(key) && Convert.ToBoolean(checks[key]), Json.Serialize(checks));
+    }
+
+    [Fact]
+    public void StartupCheckPassesAndDrawsTheGraph()
+    {
+        var checks = Verify("verify", "--verify");
+        Ready(checks);
+        Assert.Contains("data-envelope-sd", File.ReadAllText(Path.Combine(folder, "verify.json.svg")));
+    }
+
+    [Fact]
+    public void LifecycleCapturesTheLiveSession()
+    {
+        var result = Verify("lifecycle", "--verify-lifecycle");
+        Assert.True(Convert.ToBoolean(result["captured"]));
+        Assert.Equal("vasip2-session", ((Dictionary<string, object>)result["live"])["format"]);
+    }
+
+    [Fact]
+    public void SessionComesBackAfterARestart()
+    {
+        Ready(Verify("write", "--verify-session", "--session-phase", "write"));
+        var read = Verify("read", "--verify-session", "--session-phase", "read");
+        Ready(read);
+        Assert.True(Convert.ToBoolean(read["restored"]));
+    }
+
+    [Fact]
+    public void ReferencePointFollowsARealMouseDrag()
+    {
+        Ready(Verify("drag", "--verify-drag"));
+    }
+
+    [Fact]
+    public void ActivityJournalKeepsNativeAndPageEntries()
+    {
+        Ready(Verify("log", "--verify-log"));
+    }
+
+    /// <summary>
+    /// Mono's X11 clipboard holds an image but has no conversion to give it back (its driver
+    /// leaves image selections unconverted), so clipboardSquare, and with it ready, stay false
+    /// here; every other check must pass.
+    /// </summary>
+    [Fact]
+    public void WorkspaceViewsReportPanesAndExports()
+    {
+        var checks = Verify("workspace", "--verify-workspace");
+        var failed = checks.Where(check => check.Value is bool && !(bool)check.Value).Select(check => check.Key).ToArray();
+        Assert.Equal(new[] { "clipboardSquare", "ready" }, failed);
+        Assert.True(File.Exists(Path.Combine(folder, "workspace.json.absolute-dark.pdf")));
+    }
+
+    /// <summary>
+    /// Under X11 a minimize is carried out by the window manager after the call returns, and Mono
+    /// gives the thick-frame window a 3 px frame of its own and WM_NCCALCSIZE rectangles relative
+    /// to the window rather than the screen, so the maximized client starts 3 px off screen:
+    /// minimized and noDesktopTaskbar (and accepted) cannot hold here; the caption geometry and
+    /// the other window states must.
+    /// </summary>
+    [Fact]
+    public void CaptionResizesMaximizesAndRestoresTheWindow()
+    {
+        var result = Verify("caption", "--verify-caption");
+        foreach (var key in new[] { "citationLink", "wideMaximizable", "maximized", "restored", "reset" }) Assert.True(Convert.ToBoolean(result[key]), key);
+        foreach (Dictionary<string, object> frame in (System.Collections.IEnumerable)result["frames"])
+            foreach (var key in new[] { "noteCentered", "noteFits", "buttonsReady", "linkClickable", "titleDraggable", "bannerTitleTransparent", "bannerLinkClickable", "noteDraggable" })
+                Assert.True(Convert.ToBoolean(frame[key]), key + " at " + frame["width"]);
+    }
+
+    /// <summary>
+    /// --verify-close closes after the startup check and, as a probe, never writes the session.
+    /// </summary>
+    [Fact]
+    public void ImageOfTheWindowFromAClosingProbe()
+    {
+        string image = Path.Combine(folder, "window.png");
+        Ready(Verify("image", "--verify", "--verify-image", image, "--verify-close"));
+        using (var picture = System.Drawing.Image.FromFile(image)) Assert.True(picture.Width >= 640 && picture.Height >= 480);
+        Assert.False(File.Exists(Path.Combine(folder, "session.json")));
+    }
+}
