@@ -16,11 +16,11 @@ static P api(const char *name) { return dlsym(RTLD_DEFAULT, name); }
 
 static P image;
 
-/* Attaches the calling thread to the runtime, as a native caller must before it runs managed
- * code, and finds a method of a System.Windows.Forms class once, keeping it in *slot. */
+/* Finds a method of a System.Windows.Forms class once, keeping it in *slot. Every caller is a
+ * managed thread inside a P/Invoke, already attached to the runtime, whose embedding calls
+ * switch it back to running managed code themselves. */
 static P method(P *slot, const char *cls, const char *name, int argc)
 {
-    ((P (*)(P))api("mono_thread_attach"))(((P (*)(void))api("mono_get_root_domain"))());
     if (!image) image = ((P (*)(const char *))api("mono_image_loaded"))("System.Windows.Forms");
     if (!*slot) *slot = ((P (*)(P, const char *, int))api("mono_class_get_method_from_name"))(
         ((P (*)(P, const char *, const char *))api("mono_class_from_name"))(
