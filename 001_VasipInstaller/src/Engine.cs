@@ -27,6 +27,14 @@ internal static class Engine {
         using(var stream=File.OpenRead(path)) return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-","").ToLowerInvariant();
     }
     /// <summary>
+    /// The process's own executable. Mono reports its runtime as every process's main module, so
+    /// where /proc lists the process's mappings the first mapped .exe is its image.
+    /// </summary>
+    internal static string Image(Process process) {
+        var maps="/proc/"+process.Id+"/maps";
+        return (File.Exists(maps) ? File.ReadLines(maps).Select(l=>l.Substring(Math.Max(0,l.IndexOf('/')))).FirstOrDefault(p=>p.EndsWith(".exe",StringComparison.OrdinalIgnoreCase)) : null) ?? process.MainModule.FileName;
+    }
+    /// <summary>
     /// Returns null only when the record is missing and not required; a record that exists but
     /// fails any check always throws, so callers never act on a partial manifest.
     /// </summary>
@@ -57,10 +65,11 @@ internal static class Engine {
     internal static void CheckRunning(string folder, bool silent) {
         do {
             bool running=false;
-            foreach(var process in Process.GetProcessesByName("VASIP 2")) using(process) {
+            // Under Mono the app runs as a "mono-sgen" process, so those are checked by image too.
+            foreach(var process in Process.GetProcessesByName("VASIP 2").Concat(Process.GetProcessesByName("mono-sgen"))) using(process) {
                 // InvalidOperationException is ignored because a process that exits between
                 // enumeration and MainModule no longer blocks anything.
-                try { if(Paths.Same(process.MainModule.FileName,Path.Combine(folder,"VASIP 2.exe"))) running=true; }
+                try { if(Paths.Same(Image(process),Path.Combine(folder,"VASIP 2.exe"))) running=true; }
                 catch(InvalidOperationException) {}
                 catch(Win32Exception) { throw new IOException("Cannot check a running VASIP 2 process. Close VASIP 2 and try again."); }
             }
@@ -102,9 +111,9 @@ internal static class Engine {
                 transaction.MakeDirectory(o.Folder); var payload=Payload();
                 using(var payloadStream=Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))
                 using(var archive=new ZipArchive(payloadStream,ZipArchiveMode.Read)) {
-                    // The count is fixed at 23 so a manifest and archive that agree with each
+                    // The count is fixed at 14 so a manifest and archive that agree with each
                     // other but differ from the built payload are still rejected.
-                    if(archive.Entries.Count!=payload.Count || payload.Count!=23) throw new IOException("Unexpected embedded payload count.");
+                    if(archive.Entries.Count!=payload.Count || payload.Count!=14) throw new IOException("Unexpected embedded payload count.");
                     int i=0;
                     foreach(var item in payload) {
                         // Saving before the write lets rollback restore any file already at this
@@ -115,7 +124,7 @@ internal static class Engine {
                         using(var source=entry.Open()) using(var destination=new FileStream(path,FileMode.CreateNew)) source.CopyTo(destination);
                         if(new FileInfo(path).Length!=item.Size || Hash(path)!=item.Sha256) throw new IOException("SHA-256 verification failed: "+item.Path);
                         Paths.RetrySharing(()=>File.SetLastWriteTimeUtc(path,DateTimeOffset.Parse(item.Timestamp,CultureInfo.InvariantCulture).UtcDateTime));
-                        // File copying fills 0-85%; with 23 files the first reports 85/23 = 3 and
+                        // File copying fills 0-85%; with 14 files the first reports 85/14 = 6 and
                         // the last 85.
                         progress(((++i)*85)/payload.Count,item.Path);
                     }

@@ -16,10 +16,10 @@ namespace VasipInstaller {
 internal static class Program {
     internal const string Title="VASIP 2.0.21 Setup", ProductId="Galritro.VASIP2.Setup", Uninstaller="Uninstall VASIP 2.exe", RecordName="install-manifest.json", RegistryPath="Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\";
     /// <summary>
-    /// The System folder is used as a working directory that no install or uninstall step will try
-    /// to delete.
+    /// The System folder, or the temp folder's root where there is none (Mono), is used as a
+    /// working directory that no install or uninstall step will try to delete.
     /// </summary>
-    internal static readonly string Self=Assembly.GetExecutingAssembly().Location, NeutralDirectory=Environment.GetFolderPath(Environment.SpecialFolder.System);
+    internal static readonly string Self=Assembly.GetExecutingAssembly().Location, NeutralDirectory=Environment.GetFolderPath(Environment.SpecialFolder.System) is var system && system!="" ? system : Path.GetPathRoot(Path.GetTempPath());
     internal static Options Options;
     internal static readonly JavaScriptSerializer Json=new JavaScriptSerializer{MaxJsonLength=8*1024*1024};
     /// <summary>
@@ -46,7 +46,7 @@ internal static class Program {
         builder.Append("if (!$pending) { exit 0 }; Start-Sleep -Milliseconds 500 }; exit 1");
         // The finally makes the script delete itself whether cleanup succeeded or not.
         builder.Append(" } finally { Remove-Item -LiteralPath "+PsString(script)+" -Force }");
-        var powershell=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"WindowsPowerShell\\v1.0\\powershell.exe");
+        var powershell=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"WindowsPowerShell\\v1.0\\powershell.exe"); if(!File.Exists(powershell)) powershell="pwsh";
         var startInfo=new ProcessStartInfo(powershell,"-NoProfile -NonInteractive -ExecutionPolicy Bypass -File "+Quote(script)){UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden,WorkingDirectory=NeutralDirectory};
         // Written with a BOM so Windows PowerShell reads non-ASCII paths as UTF-8 rather than the
         // ANSI code page.
@@ -86,7 +86,7 @@ internal static class Program {
                 // A worker must be an uninstall, live in the temp folder and be outside the
                 // install folder; any other combination is refused.
                 if(!Options.Uninstall || Paths.Within(Self,Options.Folder) || !Paths.Within(Self,Path.GetTempPath())) throw new IOException("Invalid uninstall worker location.");
-                { using(var parent=Process.GetProcessById(Options.WorkerParent)) if(Hash(parent.MainModule.FileName)!=Hash(Self)) throw new IOException("The uninstall worker does not have a matching setup parent."); }
+                { using(var parent=Process.GetProcessById(Options.WorkerParent)) if(Hash(Image(parent))!=Hash(Self)) throw new IOException("The uninstall worker does not have a matching setup parent."); }
                 Engine.Uninstall(Options); return 0;
             }
             using(var mutex=new Mutex(false,"Local\\Galritro.VASIP2.Setup")) {

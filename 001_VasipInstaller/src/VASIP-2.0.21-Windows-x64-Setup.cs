@@ -116,8 +116,8 @@ namespace VasipInstaller
 		}
 		internal static bool Within(string path, string folder)
 		{
-			// The appended backslash stops "C:\App2" from counting as inside "C:\App".
-			return Same(path, folder) || Full(path).StartsWith(Full(folder) + @"\", StringComparison.OrdinalIgnoreCase);
+			// The appended separator stops "C:\App2" from counting as inside "C:\App".
+			return Same(path, folder) || Full(path).StartsWith(Full(folder) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 		}
 		internal static void NoLinks(string path)
 		{
