@@ -353,14 +353,14 @@ internal sealed partial class Vasip2Window : Form
     private async Task SaveCurrentSession(bool cachedFallback = false)
     {
         if (!sessionEnabled || !verified) return;
-        // In cached mode the script only reads the last handed-over copy. Otherwise it first waits
-        // for any pending account setup and for persistSession.
+        // In cached mode the script only reads the last handed-over copy. Otherwise it first
+        // starts persistSession, which hands the current session over at once; the script is not
+        // async, since ExecuteScriptAsync returns a promise as "{}" without waiting for it.
         string script = cachedFallback
             ? "window.vasip2HandoverSaved ? JSON.stringify(window.vasip2HandoverSaved) : ''"
-            : "(async function()" +
-                "{if(typeof accountSetupChain!=='undefined'&&accountSetupChain)" +
-                "await accountSetupChain;if(typeof persistSession==='function')" +
-                "await persistSession();return window.vasip2HandoverSaved" +
+            : "(function()" +
+                "{if(typeof persistSession==='function')" +
+                "persistSession();return window.vasip2HandoverSaved" +
                 "?JSON.stringify(window.vasip2HandoverSaved):'';})()";
         // There are three attempts, 250 ms apart, each with up to 5 s for the script, so about
         // 15.75 s can pass before the error is thrown.
