@@ -31,7 +31,7 @@ internal static class AppearanceDialog
             form.FormBorderStyle = FormBorderStyle.FixedDialog;
             form.MinimizeBox = form.MaximizeBox = false;
             form.ShowInTaskbar = false;
-            var grid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Padding = new Padding(16), AutoSize = true };
+            var grid = new TableLayoutPanel { Dock = DockStyle.Top, ColumnCount = 2, Padding = new Padding(16), AutoSize = true };
             // Each row is a label and a fixed list; a saved value outside the list selects the
             // first entry.
             Func<string, string[], string, ComboBox> row = (title, values, current) =>
