@@ -17,8 +17,7 @@ static P api(const char *name) { return dlsym(RTLD_DEFAULT, name); }
 static P image;
 
 /* Finds a method of a System.Windows.Forms class once, keeping it in *slot. Every caller is a
- * managed thread inside a P/Invoke, already attached to the runtime, whose embedding calls
- * switch it back to running managed code themselves. */
+ * managed thread inside a P/Invoke, already attached to the runtime. */
 static P method(P *slot, const char *cls, const char *name, int argc)
 {
     if (!image) image = ((P (*)(const char *))api("mono_image_loaded"))("System.Windows.Forms");
@@ -35,6 +34,11 @@ static P invoke(P m, P self, void **args)
 
 static void *unbox(P boxed) { return ((P (*)(P))api("mono_object_unbox"))(boxed); }
 
+/* A P/Invoke leaves its thread GC-safe (Mono's BLOCKING state); the functions below run managed
+ * code and take runtime locks, so each sets the thread running for its duration and back after. */
+#define RUNNING void *stack, *cookie = ((P (*)(void **))api("mono_threads_enter_gc_unsafe_region"))(&stack)
+#define BLOCKING ((void (*)(P, void **))api("mono_threads_exit_gc_unsafe_region"))(cookie, &stack)
+
 /* Dispatched at once to the window's WndProc, so WM_NCHITTEST answers come from the form. Where
  * that falls through to Mono's default procedure, which answers 0 (HTNOWHERE), Windows' default
  * answer is given instead: HTCLIENT (1) for a point in the client area. Mono's default procedure
@@ -43,6 +47,7 @@ I SendMessage(I window, int message, I wParam, I lParam)
 {
     static P m, toClient, place, from, state;
     void *args[] = { &window, &message, &wParam, &lParam };
+    RUNNING;
     I result = *(I *)unbox(invoke(method(&m, "XplatUI", "SendMessage", 4), NULL, args));
     if (message == 0x112 && (wParam & 0xFFF0) == 0xF120)
     {
@@ -64,6 +69,7 @@ I SendMessage(I window, int message, I wParam, I lParam)
         invoke(method(&place, "XplatUI", "GetWindowPos", 8), NULL, bounds);
         result = x >= 0 && y >= 0 && x < r[4] && y < r[5];
     }
+    BLOCKING;
     return result;
 }
 
@@ -71,7 +77,10 @@ int PostMessage(I window, int message, I wParam, I lParam)
 {
     static P m;
     void *args[] = { &window, &message, &wParam, &lParam };
-    return *(uint8_t *)unbox(invoke(method(&m, "XplatUI", "PostMessage", 4), NULL, args));
+    RUNNING;
+    int posted = *(uint8_t *)unbox(invoke(method(&m, "XplatUI", "PostMessage", 4), NULL, args));
+    BLOCKING;
+    return posted;
 }
 
 /* Only SWP_FRAMECHANGED (0x20), the flag the app uses, has an effect: the driver recalculates
@@ -80,7 +89,9 @@ int SetWindowPos(I window, I after, int x, int y, int width, int height, unsigne
 {
     static P m;
     void *args[] = { &window };
+    RUNNING;
     if (flags & 0x20) invoke(method(&m, "XplatUI", "RequestNCRecalc", 1), NULL, args);
+    BLOCKING;
     return 1;
 }
 
@@ -113,11 +124,14 @@ int IsZoomed(I window)
 {
     static P from, state;
     void *args[] = { &window };
+    RUNNING;
     P control = invoke(method(&from, "Control", "FromHandle", 1), NULL, args);
     method(&state, "Form", "get_WindowState", 0);
-    return control && ((P (*)(P, P))api("mono_object_isinst"))(control,
+    int zoomed = control && ((P (*)(P, P))api("mono_object_isinst"))(control,
         ((P (*)(P))api("mono_method_get_class"))(state)) &&
         *(int *)unbox(invoke(state, control, NULL)) == 2;
+    BLOCKING;
+    return zoomed;
 }
 
 /* Ends the driver's pointer grab, whichever window holds it, which then gets WM_CAPTURECHANGED. */
@@ -128,8 +142,10 @@ int ReleaseCapture(void)
     uint8_t confined;
     int area[4];
     void *args[] = { &window, &confined, area }, *release[] = { &window };
+    RUNNING;
     invoke(method(&info, "XplatUI", "GrabInfo", 3), NULL, args);
     if (window) invoke(method(&ungrab, "XplatUI", "UngrabWindow", 1), NULL, release);
+    BLOCKING;
     return 1;
 }
 
