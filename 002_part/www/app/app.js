@@ -105,7 +105,7 @@ function chartSvg(o = {}) {
   }
   const X = age => L + age / maxAge * P, Y = h => T + (ymax - h) / (ymax - ymin) * P, clampY = y => Math.min(H - B, Math.max(T, y));
   const plot = { g: { W, H, L, R, T, B, k }, ymin, ymax, maxAge, mode, units };
-  const font = `font-family="${esc(appearance.font)}, sans-serif" font-size="${15 * k}" fill="${col('#17382f')}"`;
+  const font = `font-family="${esc(fontStack(appearance.font))}" font-size="${15 * k}" fill="${col('#17382f')}"`;
   const text = (x, y, content, anchor = 'middle', extra = '') => `<text x="${x}" y="${y}" text-anchor="${anchor}"${extra}>${esc(content)}</text>`;
   const label = (name, x, y, content, tx, ty, anchor) => `<g data-label="${name}" data-anchor-x="${x}" data-anchor-y="${y}">${text(tx, ty, content, anchor)}</g>`;
   const line = (d, x1, y1, x2, y2, extra = '') => `<line${d ? ` data-coordinate="${d}"` : ''} x1="${x1}" y1="${y1}" x2="${x2}" y2="${y2}"${extra}/>`;
@@ -428,6 +428,8 @@ window.addEventListener('pagehide', () => VasipAudit.flush());
 
 // ---- Appearance ----------------------------------------------------------------------------
 const fonts = ['Segoe UI', 'Arial', 'Calibri', 'Verdana', 'Georgia', 'Times New Roman', 'Consolas'];
+// The generic family follows the font's kind, so a serif or monospace pick stays so where it is not installed.
+const fontStack = font => `"${font}", ${/^(Georgia|Times)/.test(font) ? 'serif' : font === 'Consolas' ? 'monospace' : 'sans-serif'}`;
 const appearance = { palette: 'light', font: 'Segoe UI', size: 'standard', density: 'comfortable', motion: 'full' };
 const allowed = { palette: Object.keys(palettes), font: fonts, size: ['standard', 'large'], density: ['comfortable', 'compact'], motion: ['full', 'reduced'] };
 const VasipAppearance = window.VasipAppearance = {
@@ -437,7 +439,7 @@ const VasipAppearance = window.VasipAppearance = {
     for (const key in allowed) if (state && allowed[key].includes(state[key])) appearance[key] = state[key];
     const root = document.documentElement;
     root.dataset.palette = appearance.palette; root.dataset.density = appearance.density; root.dataset.motion = appearance.motion;
-    root.style.setProperty('--font', `"${appearance.font}", sans-serif`);
+    root.style.setProperty('--font', fontStack(appearance.font));
     post({ type: 'appearance', theme: appearance.palette, fontFamily: appearance.font });
     if (cur) update('appearance');
     if (save) { VasipAudit.record('Appearance', this.state); sessionChanged(); }

@@ -210,11 +210,11 @@
       const records = (window.VasipAudit && VasipAudit.records) || [];
       const list = $('activityLog'), shown = records.slice(-500).reverse();
       list.replaceChildren(...shown.map(row => {
-        const p = row.parameters || {}, time = row.time ? new Date(row.time).toLocaleString() : '';
+        const p = row.parameters || row.details || {}, name = row.action || String(row.title || '').replace(/&(.)/g, '$1'), time = row.time ? new Date(row.time).toLocaleString() : '';
         const field = id => ((p.fields || {})[id] || {}).value, r = p.results;
         const detail = r ? 'age ' + field('refAge') + ', height ' + field('refHeight') + ' ± ' + field('errorBound') + ' m → SI ' + num(r.si, 1) + ' m @' + r.siAge + ' yrs, Ht ' + num(r.prediction) + ' m @' + r.predAge + ' yrs' + (p.reason ? ' (' + p.reason + ')' : '')
-          : Object.entries(p).filter(([, value]) => value !== null && typeof value !== 'object').map(([key, value]) => key + ' ' + value).join(', ');
-        return html('li', {}, (time ? '<span class="ws-time">' + esc(time) + '</span> ' : '') + '<strong>' + esc(row.action) + '</strong> ' + esc(detail.slice(0, 240)));
+          : Object.entries(p).filter(([key, value]) => key !== 'action' && value !== null && typeof value !== 'object').map(([key, value]) => key + ' ' + value).join(', ');
+        return html('li', {}, (time ? '<span class="ws-time">' + esc(time) + '</span> ' : '') + '<strong>' + esc(name) + '</strong> ' + esc(detail.slice(0, 240)));
       }));
       if (!records.length) list.append(html('li', { textContent: 'No activity recorded yet.' }));
       else if (records.length > shown.length) list.append(html('li', { textContent: (records.length - shown.length) + ' older records are kept in the saved log.' }));
