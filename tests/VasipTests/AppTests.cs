@@ -35,15 +35,18 @@ public class AppTests : IDisposable
     /// </summary>
     internal static int Run(string exe, string workingDirectory, Func<bool> done, params string[] args)
     {
-        var start = new ProcessStartInfo("mono", string.Join(" ", new[] { exe }.Concat(args).Select(a => "\"" + a + "\""))) { UseShellExecute = false, WorkingDirectory = workingDirectory };
+        var start = new ProcessStartInfo("mono", string.Join(" ", new[] { exe }.Concat(args).Select(a => "\"" + a + "\""))) { UseShellExecute = false, WorkingDirectory = workingDirectory, RedirectStandardOutput = true, RedirectStandardError = true };
         start.EnvironmentVariables["MONO_IOMAP"] = "all";
         using (var process = Process.Start(start))
         {
+            // The browser's own messages are read and dropped, so its pipes never fill.
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
             var clock = Stopwatch.StartNew();
             while (!process.WaitForExit(500))
             {
                 if (clock.ElapsedMilliseconds > 180000) { process.Kill(); throw new TimeoutException(exe + " did not finish."); }
-                if (done != null && done()) { Thread.Sleep(1000); process.Kill(); process.WaitForExit(); return 0; }
+                if (done != null && done()) { Thread.Sleep(1000); try { process.Kill(); } catch (InvalidOperationException) { } process.WaitForExit(); return 0; }
             }
             return process.ExitCode;
         }
@@ -58,7 +61,7 @@ public class AppTests : IDisposable
         string result = Path.Combine(folder, name + ".json");
         var args = new List<string> { option, result, "--session-file", Path.Combine(folder, "session.json"), "--profile-dir", Path.Combine(folder, "profile") };
         args.AddRange(more);
-        Run(App, Path.GetDirectoryName(App), () => File.Exists(result + ".svg"), args.ToArray());
+        Run(App, folder, option == "--verify" && !more.Contains("--verify-close") ? () => File.Exists(result + ".svg") : (Func<bool>)null, args.ToArray());
         Assert.True(File.Exists(result), name + " wrote no result");
         return Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(result));
     }
@@ -82,6 +85,15 @@ public class AppTests : IDisposable
         var result = Verify("lifecycle", "--verify-lifecycle");
         Assert.True(Convert.ToBoolean(result["captured"]));
         Assert.Equal("vasip2-session", ((Dictionary<string, object>)result["live"])["format"]);
+    }
+
+    [Fact]
+    public void UnreadableSessionIsReportedAndNotRestored()
+    {
+        File.WriteAllText(Path.Combine(folder, "session.json"), "{ not json");
+        var result = Verify("lifecycle", "--verify-lifecycle");
+        Assert.StartsWith("Previous session could not be read", Convert.ToString(result["error"]));
+        Assert.False(Convert.ToBoolean(result["restored"]));
     }
 
     [Fact]
