@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -57,11 +56,10 @@ namespace VasipTests {
         throw new TimeoutException("No setup window appeared.");
     }
     private int Install(params string[] extra) { return Run(Setup,Switches(new[]{"/S"}.Concat(extra).ToArray())); }
-    private static string Hash(string path) { using(var sha=SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(path))).Replace("-","").ToLowerInvariant(); }
     private void AssertInstalled(bool desktop=true) {
         var record=Engine.ReadRecord(App,true); Assert.Equal(Engine.Payload().Count+2,record.Files.Count);
         foreach(var file in record.Files.Where(f=>f.Sha256!=null)) {
-            var path=Path.Combine(App,file.Path); Assert.Equal(file.Sha256,Hash(path)); Assert.Equal(file.Size,new FileInfo(path).Length);
+            var path=Path.Combine(App,file.Path); Assert.Equal(file.Sha256,Engine.Hash(path)); Assert.Equal(file.Size,new FileInfo(path).Length);
             // Mono sets file times to the microsecond.
             Assert.InRange((File.GetLastWriteTimeUtc(path)-DateTimeOffset.Parse(file.Timestamp).UtcDateTime).TotalMilliseconds,-0.01,0.01);
         }
