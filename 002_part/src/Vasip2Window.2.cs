@@ -435,9 +435,8 @@ internal sealed partial class Vasip2Window : Form
         string family = Convert.ToString(state["fontFamily"]);
         // Only listed themes and font families are accepted. Any other value leaves the appearance
         // unchanged.
-        if (!new[] { "light", "dark", "blue", "contrast" }.Contains(theme) ||
-            !new[] { "Segoe UI", "Arial", "Calibri", "Verdana", "Georgia",
-                     "Times New Roman", "Consolas" }.Contains(family)) return;
+        if (!AppearanceDialog.Palettes.Contains(theme) ||
+            !AppearanceDialog.Fonts.Contains(family)) return;
         // The old font is disposed only after every control has been switched to the new one.
         var previous = interfaceFont;
         interfaceFont = new Font(family, 12f, FontStyle.Regular,
