@@ -16,6 +16,7 @@ namespace Microsoft.Web.WebView2.WinForms
     {
         private CoreWebView2Environment environment;
         private Bitmap frame;
+        private Size frameArea;
         private double zoom = 1;
         private int clicks, pressedAt;
         private Point pressedWhere;
@@ -40,7 +41,7 @@ namespace Microsoft.Web.WebView2.WinForms
             set => CoreWebView2.Navigate(value.AbsoluteUri);
         }
 
-        /// <summary>Applied to the page: its viewport is the control's size divided by the zoom, drawn at the zoom's scale.</summary>
+        /// <summary>Applied to the page: its viewport is the control's size divided by the zoom, its frames drawn at the zoom's scale.</summary>
         public double ZoomFactor
         {
             get => zoom;
@@ -72,12 +73,14 @@ namespace Microsoft.Web.WebView2.WinForms
 
         private void Screencast(string method, Dictionary<string, object> e)
         {
-
             if (method != "Page.screencastFrame") return;
             CoreWebView2.Call("Page.screencastFrameAck", new { sessionId = e["sessionId"] });
             if (IsDisposed) return;
             Bitmap old = frame;
             frame = new Bitmap(new MemoryStream(Convert.FromBase64String((string)e["data"])));
+            // A frame holds the viewport at its layout size (the device scale is left out of it); the zoom scales it onto the control.
+            var metadata = (Dictionary<string, object>)e["metadata"];
+            frameArea = new Size((int)Math.Round(Convert.ToDouble(metadata["deviceWidth"]) * zoom), (int)Math.Round(Convert.ToDouble(metadata["deviceHeight"]) * zoom));
             old?.Dispose();
             Invalidate();
         }
@@ -85,9 +88,9 @@ namespace Microsoft.Web.WebView2.WinForms
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            if (frame == null || frame.Size != ClientSize) e.Graphics.Clear(BackColor);
-            // Drawn pixel for pixel, whatever resolution the JPEG claims.
-            if (frame != null) e.Graphics.DrawImage(frame, new Rectangle(Point.Empty, frame.Size));
+            if (frame == null || frameArea != ClientSize) e.Graphics.Clear(BackColor);
+            // Drawn over the area it covers, whatever resolution the JPEG claims.
+            if (frame != null) e.Graphics.DrawImage(frame, new Rectangle(Point.Empty, frameArea));
         }
 
         protected override void OnResize(EventArgs e)
