@@ -383,11 +383,20 @@ internal sealed partial class Vasip2Window : Form
 
     private async void SaveSessionOnClosing(object sender, FormClosingEventArgs e)
     {
-        // Being async void, the handler does not hold the form open; closing goes on while the
-        // save runs. A hidden window skips saving.
-        if (!sessionEnabled || Visible == false) return;
-        try { await SaveCurrentSession(); }
+        // The close is held back until the save has run, so the session keeps the window's
+        // placement at this moment; a second close meanwhile waits as well. Then the window closes
+        // with closingSession set, which skips saving, as after a failed start. A save that fails
+        // leaves the window open with the reason, and the next close goes without saving. A hidden
+        // window skips saving.
+        if (!sessionEnabled || Visible == false || closingSession) return;
+        e.Cancel = true;
+        if (saveOnCloseRunning) return;
+        saveOnCloseRunning = true;
+        bool saved = false;
+        try { await SaveCurrentSession(); saved = true; }
         catch (Exception exception) { status.Text = "Session not closed: " + exception.Message; }
+        closingSession = true;
+        if (saved) Close();
     }
 
     private ToolStripMenuItem Item(string title, Keys shortcut, EventHandler action)
