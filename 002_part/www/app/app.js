@@ -374,13 +374,15 @@ function save(session) {
 // The saved workspace view changes only when the view is picked in the page (E's tabs call
 // vasiSessionChanged); the banner link and Help show the citation without changing it.
 let savedView = 'graph';
+// The older product's name, while the setup came from its session (the app's baseline).
+let setupOrigin = '';
 window.vasiSessionChanged = () => { if (window.VasipWorkspace) savedView = window.VasipWorkspace.view; sessionChanged(); };
 window.persistSession = async () => { if (!noSession) save(VasiSession.capture()); };
 const VasiSession = window.VasiSession = {
   loaded: false, restored: false, error: '',
   capture() {
     const [collection, species] = [$('dataset').value, $('species').value];
-    return { format: 'vasip2-session', version: 1, appVersion: VERSION, curves: { collection, species, collections: JSON.parse(JSON.stringify(collections)) }, ui: uiState(), observations: observations.slice(), appearance: Object.assign({}, appearance), workspaceView: savedView, panes: window.VasipPanes ? window.VasipPanes.capture() : null };
+    return { format: 'vasip2-session', version: 1, appVersion: VERSION, curves: { collection, species, collections: JSON.parse(JSON.stringify(collections)) }, ui: uiState(), observations: observations.slice(), appearance: Object.assign({}, appearance), workspaceView: savedView, panes: window.VasipPanes ? window.VasipPanes.capture() : null, ...(setupOrigin ? { setupOrigin } : {}) };
   },
   async restore(session) {
     if (!session || typeof session !== 'object') return;
@@ -468,6 +470,7 @@ if (webview) webview.addEventListener('message', event => {
   if (m.type === 'session-loaded') {
     VasiSession.error = m.error || '';
     const session = m.session || m.baseline;
+    setupOrigin = !m.session && m.baseline ? 'VasiPred' : '';
     Promise.resolve(session ? VasiSession.restore(session) : null).catch(error => { VasiSession.error = 'Previous session could not be restored: ' + error.message; })
       .then(() => { VasiSession.restored = !!session && !VasiSession.error; VasiSession.loaded = true; sessionChanged(); });
   } else if (m.type === 'session-saved') {
