@@ -105,6 +105,55 @@ public class AppTests : IDisposable
         Assert.True(Convert.ToBoolean(read["restored"]));
     }
 
+    /// <summary>
+    /// Zoom in and File > Exit (by their keys) on a moved window: closing waits for the session
+    /// save, so the next start comes back at that place and zoom.
+    /// </summary>
+    [Fact]
+    public void ExitKeepsThePlacementAndZoomForTheNextStart()
+    {
+        string session = Path.Combine(folder, "session.json");
+        string[] args = { "--session-file", session, "--profile-dir", Path.Combine(folder, "profile") };
+        var user = new Thread(() =>
+        {
+            // The page's first save tells that the window is up and ready.
+            while (!File.Exists(session)) Thread.Sleep(300);
+            string window = MainWindow();
+            VasipTests.InstallerTests.Xdotool("windowmove --sync " + window + " 140 90");
+            VasipTests.InstallerTests.Xdotool("windowfocus --sync " + window);
+            VasipTests.InstallerTests.Xdotool("key ctrl+equal alt+F4");
+        });
+        user.Start();
+        Run(App, folder, null, args);
+        var saved = (Dictionary<string, object>)Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(session))["nativeWindow"];
+        Assert.Equal(new object[] { 140, 90, 1.1 }, new[] { saved["x"], saved["y"], Math.Round(Convert.ToDouble(saved["zoom"]), 2) });
+        File.Delete(session + ".bak");
+        Run(App, folder, () => File.Exists(session + ".bak") && VasipTests.InstallerTests.Xdotool("getwindowgeometry " + MainWindow()).Contains("Position: 140,90"), args);
+    }
+
+    private static string MainWindow() => VasipTests.InstallerTests.Xdotool("search --onlyvisible --name \"^VASIP 2 \"").Split('\n')[0].Trim();
+
+    /// <summary>
+    /// With no session of its own, the app restores the older product's session as a baseline,
+    /// and its first save takes over that session's window placement.
+    /// </summary>
+    [Fact]
+    public void FirstStartTakesOverTheOlderProductsSetup()
+    {
+        string data = Path.Combine(folder, "data"), own = Path.Combine(data, "VASIP2", "session.json");
+        Directory.CreateDirectory(Path.Combine(data, "VasiPred"));
+        File.WriteAllText(Path.Combine(data, "VasiPred", "session.json"), Json.Serialize(new { format = "vasip2-session", version = 1, ui = new { refAge = new { value = "65" } }, nativeWindow = new { x = 300, y = 200, width = 1000, height = 700, maximized = false, zoom = 1 } }));
+        // The local application data folder, under Mono.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        try { Run(App, folder, () => File.Exists(own), "--profile-dir", Path.Combine(folder, "profile")); }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", null); }
+        var session = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(own));
+        var window = (Dictionary<string, object>)session["nativeWindow"];
+        Assert.Equal(new object[] { 300, 200, 1000, 700 }, new[] { window["x"], window["y"], window["width"], window["height"] });
+        Assert.Equal("65", ((Dictionary<string, object>)((Dictionary<string, object>)session["ui"])["refAge"])["value"]);
+        Assert.Equal("VasiPred", session["setupOrigin"]);
+    }
+
     [Fact]
     public void ReferencePointFollowsARealMouseDrag()
     {

@@ -40,7 +40,7 @@ namespace VasipTests {
     }
     private int Run(string exe, params string[] args) { var process=Start(exe,args); Assert.True(process.WaitForExit(120000),"timed out"); return process.ExitCode; }
     private string LogText => File.Exists(Log) ? File.ReadAllText(Log) : "";
-    private static string Xdotool(string args) {
+    internal static string Xdotool(string args) {
         using(var process=Process.Start(new ProcessStartInfo("xdotool",args){UseShellExecute=false,RedirectStandardOutput=true})) { var text=process.StandardOutput.ReadToEnd(); process.WaitForExit(); return text; }
     }
     private static IEnumerable<string> Windows() { return Xdotool("search --onlyvisible --name \"^"+Program.Title+"$\"").Split('\n').Select(s=>s.Trim()).Where(s=>s!=""); }
