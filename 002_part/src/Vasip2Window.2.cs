@@ -367,13 +367,13 @@ internal sealed partial class Vasip2Window : Form
         for (int attempt = 0; attempt < 3; attempt++)
         {
             string raw = await Script(script, 5000);
-            if (!string.IsNullOrWhiteSpace(raw))
+            // ExecuteScriptAsync returns its result as JSON, and the page's result is itself a
+            // JSON string. Deserialize<string> unwraps that outer layer first, so a page with no
+            // handed-over session ('' or null) is retried like a blank result.
+            string text = string.IsNullOrWhiteSpace(raw) ? null : json.Deserialize<string>(raw);
+            if (!string.IsNullOrWhiteSpace(text))
             {
-                // ExecuteScriptAsync returns its result as JSON, and the page's result is itself a
-                // JSON string. The first Deserialize<string> unwraps that outer layer.
-                SaveSession(json.Deserialize<string>(raw) ==
-                    null ? null : json.Deserialize<Dictionary<string, object>>(
-                    json.Deserialize<string>(raw)));
+                SaveSession(json.Deserialize<Dictionary<string, object>>(text));
                 return;
             }
             await Task.Delay(250);
@@ -523,7 +523,7 @@ internal sealed partial class Vasip2Window : Form
         // These browser arguments turn off background networking, updates, sync, extensions and
         // first-run screens for this embedded profile.
         var options = new CoreWebView2EnvironmentOptions("--disable-search-engine-choice-screen");
-        options.AdditionalBrowserArguments = "--disable-background-networking --disable-component-update --disable-default-apps --disable-sync --disable-extensions --safebrowsing-disable-download-protection --no-first-run";
+        options.AdditionalBrowserArguments += " --disable-background-networking --disable-component-update --disable-default-apps --disable-sync --disable-extensions --safebrowsing-disable-download-protection --no-first-run";
         options.ScrollBarStyle = CoreWebView2ScrollbarStyle.FluentOverlay;
         var environment = await CoreWebView2Environment.CreateAsync(WebView2Guard.FindRuntime(), root, options);
         await view.EnsureCoreWebView2Async(environment);
@@ -572,7 +572,8 @@ internal sealed partial class Vasip2Window : Form
                 foreach (var pair in values)
                     inputs += "if(e('" + pair.Key.Replace("\\", "\\\\").Replace("'", "\\'") + "')&&" + json.Serialize(pair.Value) + "!==undefined)e('" + pair.Key.Replace("\\", "\\\\").Replace("'", "\\'") + "').value=" + json.Serialize(pair.Value) + ";";
                 string restoreVisibility = "try{e('setupPrimary').style.display=" + (Convert.ToString(page["page"]) == "signIn" ? "'block'" : "'none'") + ";e('setupSecondary').style.display=" + (new[] { "plotPrivacy", "owner", "smtp", "publication", "account", "custom" }.Contains(Convert.ToString(page["setupOrigin"])) ? "'block'" : "'none'") + ";var p=e('setupPrimary'),s=e('setupSecondary');if(typeof showSetupPage==='function'){if(" + (Convert.ToString(page["accountEdit"]) == "true" ? "true" : "false") + ")showSetupPage(document.getElementById('strain')?'terms':'first');else if(" + (Convert.ToString(page["firstPage"]) == "true" ? "true" : "false") + ")showSetupPage('first');else if(" + (Convert.ToString(page["setupPage"]) == "true" ? "true" : "false") + ")showSetupPage(" + json.Serialize(Convert.ToString(page["setupOrigin"])) + ");else if(" + (Convert.ToString(page["registrationPage"]) == "true" ? "true" : "false") + ")showSetupPage('registration');else if(" + (Convert.ToString(page["page"]) == "signIn" ? "true" : "false") + ")showSetupPage('signIn');else showSetupPage(null);}else if(s)s.style.display=" + (Convert.ToString(page["setupPage"]) == "true" ? "'block'" : "'none'") + ";" + inputs + "}catch(error){}";
-                await Deadline<string>(view.CoreWebView2.ExecuteScriptAsync("var e=document.getElementById.bind(document);" + inputs + restoreVisibility), 3000, "Display values");
+                // The restore script is kept for the reloaded page as well.
+                await Deadline<string>(view.CoreWebView2.ExecuteScriptAsync(pageToRestore = "var e=document.getElementById.bind(document);" + inputs + restoreVisibility), 3000, "Display values");
             }
             catch { }
         }
@@ -581,15 +582,17 @@ internal sealed partial class Vasip2Window : Form
         view.CoreWebView2.NavigateToString("<html><body style='background:#fff'><script>window.location.replace(\"https://vasip2.local/app/VASIP-2.html\");</script></body></html>");
         if (!sessionEnabled)
         {
-            // The handler removes itself, so it runs for one navigation only.
+            // The handler removes itself, so it runs for one navigation only: the one that reaches
+            // the home page, not the blank page before it.
             EventHandler<CoreWebView2NavigationCompletedEventArgs> completed = null;
-            completed = async (sender, args) => { view.NavigationCompleted -= completed; try { await Deadline<string>(view.CoreWebView2.ExecuteScriptAsync("document.getElementById('accountTerms').style.display!=='none'"), 5000, "Spinner default page"); status.Text = "VASIP-2"; await RefreshMenuState(); } catch (Exception exception) { status.Text = "Display reload needs attention: " + exception.Message; } };
+            completed = async (sender, args) => { if (view.Source == null || view.Source.AbsoluteUri != Home) return; view.NavigationCompleted -= completed; try { await Deadline<string>(view.CoreWebView2.ExecuteScriptAsync("document.getElementById('accountTerms').style.display!=='none'"), 5000, "Spinner default page"); status.Text = "VASIP-2"; await RefreshMenuState(); } catch (Exception exception) { status.Text = "Display reload needs attention: " + exception.Message; } };
             view.NavigationCompleted += completed;
             return;
         }
         EventHandler<CoreWebView2NavigationCompletedEventArgs> restored = null;
         restored = async (sender, args) =>
         {
+            if (view.Source == null || view.Source.AbsoluteUri != Home) return;
             view.NavigationCompleted -= restored;
             try
             {
