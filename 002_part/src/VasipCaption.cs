@@ -116,8 +116,10 @@ internal sealed class VasipCaption : Control
         int buttonWidth = width * 3, buttonLeft = Math.Max(0, Width - buttonWidth);
         ButtonBounds = new Rectangle(buttonLeft, 0, Width - buttonLeft, Height);
         int inset = (int)Math.Round(30.0 * dpi / 96.0);
-        int titleWidth = TextRenderer.MeasureText(form.Text, SystemFonts.CaptionFont,
-            Size.Empty, TextFlags).Width;
+        int titleWidth;
+        // SystemFonts hands out a new font on each read, so it is disposed after use.
+        using (var captionFont = SystemFonts.CaptionFont)
+            titleWidth = TextRenderer.MeasureText(form.Text, captionFont, Size.Empty, TextFlags).Width;
         // The title is clipped at the buttons, and its width becomes 0 when the inset already
         // reaches them.
         TitleBounds = new Rectangle(inset, 0, Math.Min(titleWidth,
@@ -196,8 +198,8 @@ internal sealed class VasipCaption : Control
             return;
         }
         // Use the non-client move loop for restored and snapped windows.
-        long captionPoint = ((long)(ushort)screenPoint.Y << 16) |
-            (ushort)screenPoint.X;
+        // Packed as an int, so a Y above the primary monitor still fits a 32-bit IntPtr.
+        int captionPoint = ((ushort)screenPoint.Y << 16) | (ushort)screenPoint.X;
         // Capture is released first so the window can take the mouse. SendMessage returns only
         // when the move loop ends.
         ReleaseCapture();
@@ -271,7 +273,8 @@ internal sealed class VasipCaption : Control
         int iconSize = SystemInformation.SmallIconSize.Width;
         if (form.Icon != null)
             e.Graphics.DrawIcon(form.Icon, new Rectangle(7, (Height - iconSize) / 2, iconSize, iconSize));
-        TextRenderer.DrawText(e.Graphics, form.Text, SystemFonts.CaptionFont, TitleBounds,
+        using (var captionFont = SystemFonts.CaptionFont)
+        TextRenderer.DrawText(e.Graphics, form.Text, captionFont, TitleBounds,
             Color.FromArgb(23, 56, 47), TextFormatFlags.EndEllipsis | TextFlags);
         // The note area is cleared before drawing so the ellipsised link never overlaps stale
         // pixels.
