@@ -38,6 +38,10 @@ sealed partial class Vasip2Window : System.Windows.Forms.Form
         // signalled through flags that are polled next.
         await Script(@"window.__rasterDone=false;window.__rasterError='';(async()=>{window.__rasters={};for(const format of ['png','jpeg']){const blob=await VasipWorkspace.graphRaster(format);window.__rasters[format]=await new Promise((resolve,reject)=>{const reader=new FileReader();reader.onload=()=>resolve(reader.result);reader.onerror=reject;reader.readAsDataURL(blob);});}window.__rasterDone=true;})().catch(error=>{window.__rasterError=error.message;window.__rasterDone=true;})", 5000);
         checks["rasterCompleted"] = await WaitForDom("window.__rasterDone===true", 200);
+        // An error ends the raster work as well: its message is kept, and it counts against
+        // completion.
+        checks["rasterError"] = json.Deserialize<string>(await Script("window.__rasterError", 5000));
+        checks["rasterCompleted"] = (bool)checks["rasterCompleted"] && (string)checks["rasterError"] == "";
         var rasters = json.Deserialize<System.Collections.Generic.Dictionary<string, string>>(await Script("window.__rasters", 5000));
         foreach (var format in new[] { "png", "jpeg" })
         {
