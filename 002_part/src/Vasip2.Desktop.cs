@@ -246,13 +246,15 @@ await VerifyActivity();
 view.Visible = false;
 await Task.Delay(120);
 // The same checks run again when the view becomes visible, so they cover both the hidden and the
-// shown state.
-view.VisibleChanged += async (object sender, EventArgs eventArgs) =>
+// shown state. The handler removes itself then, so each click runs them once.
+EventHandler shown = null;
+shown = async (object sender, EventArgs eventArgs) =>
 {
 try
 {
 if (view.Visible)
 {
+view.VisibleChanged -= shown;
 await VerifyCaption();
 await VerifyDeviationView(new Dictionary<string, object>());
 await VerifyGraphExports(new Dictionary<string, object>());
@@ -274,6 +276,7 @@ Fail("Shell verification failed: " + (ex.Message ?? ""));
 }
 }
 ;
+view.VisibleChanged += shown;
 await ClickControl("credits");
 await VerifyCaption();
 await VerifyDeviationView(new Dictionary<string, object>());
