@@ -154,6 +154,34 @@ public class AppTests : IDisposable
         Assert.Equal("VasiPred", session["setupOrigin"]);
     }
 
+    /// <summary>
+    /// A start that fails (a copy of the app without its www folder) shows the recovery panel;
+    /// with the folder back, its Retry display button brings the page up, whose first save comes.
+    /// </summary>
+    [Fact]
+    public void RetryDisplayStartsTheDisplayAfterAFailedStart()
+    {
+        string app = Path.Combine(folder, "app"), www = Path.Combine(folder, "www"), log = Path.Combine(folder, "startup.log"), session = Path.Combine(folder, "session.json");
+        string built = Path.GetDirectoryName(App);
+        foreach (var file in Directory.GetFiles(built, "*", SearchOption.AllDirectories))
+        {
+            string target = app + file.Substring(built.Length);
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(file, target);
+        }
+        Directory.Move(Path.Combine(app, "www"), www);
+        var user = new Thread(() =>
+        {
+            while (!File.Exists(log) || !File.ReadAllText(log).Contains("Failed: The www folder is missing")) Thread.Sleep(300);
+            Directory.Move(www, Path.Combine(app, "www"));
+            string retry = VasipTests.InstallerTests.Xdotool("search --onlyvisible --name \"^Retry display$\"").Split('\n')[0].Trim();
+            VasipTests.InstallerTests.Xdotool("mousemove --window " + retry + " 20 10 click 1");
+        });
+        user.Start();
+        Run(Path.Combine(app, "VASIP 2.exe"), folder, () => File.Exists(session), "--session-file", session, "--profile-dir", Path.Combine(folder, "profile"));
+        Assert.Contains("Ready after", File.ReadAllText(log));
+    }
+
     [Fact]
     public void ReferencePointFollowsARealMouseDrag()
     {
