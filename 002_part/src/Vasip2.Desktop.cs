@@ -69,7 +69,7 @@ Point screen = this.PointToScreen(client);
 // WM_NCHITTEST packs the screen point into lParam as Y in the high 16 bits and X in the low 16
 // bits; the ushort casts keep negative multi-monitor coordinates from sign-extending into the
 // other half.
-long position = (long)(ushort)screen.Y << 16 | (ushort)screen.X;
+int position = (ushort)screen.Y << 16 | (ushort)screen.X;
 // 132 is WM_NCHITTEST; the result is the hit-test code the window would report, such as 1 for
 // client and 2 for caption.
 return ((IntPtr)SendMessage(this.Handle, 132, IntPtr.Zero, (IntPtr)position)).ToInt32();
@@ -92,7 +92,7 @@ Point linkCenter = new Point((link.Left + link.Right) / 2, copyrightBanner.Heigh
 Func<Point, int> bannerHit = point =>
 {
 Point screen = copyrightBanner.PointToScreen(point);
-long position = (long)(ushort)screen.Y << 16 | (ushort)screen.X;
+int position = (ushort)screen.Y << 16 | (ushort)screen.X;
 return ((IntPtr)SendMessage(copyrightBanner.Handle, 132, IntPtr.Zero, (IntPtr)position)).ToInt32();
 };
 // A note no wider than the link is treated as draggable without probing, since there is no

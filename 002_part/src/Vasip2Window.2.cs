@@ -120,7 +120,7 @@ internal sealed partial class Vasip2Window : Form
         // The lParam packs the screen point with X in the low word and Y in the high word. The
         // ushort casts keep negative coordinates on monitors left of or above the primary one as
         // 16-bit values, so X = -10 becomes 0xFFF6 instead of spreading its sign into Y.
-        long point = ((long)(ushort)screen.Y << 16) | (ushort)screen.X;
+        int point = ((ushort)screen.Y << 16) | (ushort)screen.X;
         const int WM_NCLBUTTONDOWN = 0xA1, HTCAPTION = 2;
         // Posting a non-client left-button-down on the caption hands the drag to the system move
         // loop, so the newly restored window keeps following the cursor without a second click.
