@@ -15,7 +15,7 @@ using Xunit;
 /// </summary>
 public class AppTests : IDisposable
 {
-    internal static readonly string Root = FindRoot(), App = Path.Combine(Root, "002_part", "bin", "Debug", "VASIP 2.exe");
+    internal static readonly string Root = FindRoot(), App = Path.Combine(Root, "VASIP2", "bin", "Debug", "VASIP 2.exe");
     private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
     private readonly string folder = Path.Combine(Path.GetTempPath(), "vasip2-app-" + Guid.NewGuid().ToString("N"));
 

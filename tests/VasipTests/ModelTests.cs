@@ -12,7 +12,7 @@ public class ModelTests
 {
     private static Dictionary<string, object> Evaluate(string body)
     {
-        string page = Path.Combine(AppTests.Root, "002_part", "www", "app");
+        string page = Path.Combine(AppTests.Root, "VASIP2", "www", "app");
         string script = "const vm=require('vm'),fs=require('fs'),dir=process.argv[2],ctx=vm.createContext({window:{}});" +
             "vm.runInContext(fs.readFileSync(dir+'/models.js','utf8'),ctx);const Vasi=vm.runInContext(fs.readFileSync(dir+'/vasi.js','utf8')+'\\nVasi',ctx);" +
             "const m=ctx.window.VASI_BUILTIN.models.find(x=>x.id==='ALTAVASI:wS');console.log(JSON.stringify((()=>{" + body + "})()));";
