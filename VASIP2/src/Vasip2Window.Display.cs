@@ -100,9 +100,8 @@ internal sealed partial class Vasip2Window : Form
             if (IsDisposed || generation != displayGeneration) return;
             LogStartup("Saved session read");
             if (!startMinimized) RestoreNativeWindow();
-            if (!System.IO.File.Exists(System.IO.Path.Combine(contentRoot, "app", "VASIP-2.html"))) throw new System.IO.FileNotFoundException("The www folder is missing. Extract the entire desktop ZIP before opening VASIP 2.exe.");
-            string profilePath = root;
-            CoreWebView2Environment environment = await Deadline(CoreWebView2Environment.CreateAsync(userDataFolder: profilePath), 12000, "Creating display environment");
+            if (!File.Exists(Path.Combine(contentRoot, "app", "VASIP-2.html"))) throw new FileNotFoundException("The www folder is missing. Extract the entire desktop ZIP before opening VASIP 2.exe.");
+            CoreWebView2Environment environment = await Deadline(CoreWebView2Environment.CreateAsync(userDataFolder: ProfileDirectory), 12000, "Creating display environment");
             if (IsDisposed || generation != displayGeneration) return;
             LogStartup("Display environment ready");
             await Deadline(targetView.EnsureCoreWebView2Async(environment), 12000, "Initializing display");
@@ -125,7 +124,7 @@ internal sealed partial class Vasip2Window : Form
             view.CoreWebView2.DownloadStarting += DownloadStarting;
             view.CoreWebView2.WebMessageReceived += NativeMessage;
             // The null-coalescing assignment creates each handler delegate only once per call.
-            view.CoreWebView2.NavigationStarting += started ?? (started = FirstNavigationStarting);
+            view.CoreWebView2.NavigationStarting += started ?? (started = NavigationStarting);
             view.CoreWebView2.NewWindowRequested += opened ?? (opened = NewWindowRequested);
             view.CoreWebView2.ProcessFailed += failed ?? (failed = ProcessFailed);
             view.CoreWebView2.NavigationCompleted += Loaded;

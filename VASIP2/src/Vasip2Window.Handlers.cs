@@ -65,14 +65,14 @@ return ClickControl("cite");
 
 private int CaptionHit(Point client)
 {
-Point screen = this.PointToScreen(client);
+Point screen = PointToScreen(client);
 // WM_NCHITTEST packs the screen point into lParam as Y in the high 16 bits and X in the low 16
 // bits; the ushort casts keep negative multi-monitor coordinates from sign-extending into the
 // other half.
 int position = (ushort)screen.Y << 16 | (ushort)screen.X;
 // 132 is WM_NCHITTEST; the result is the hit-test code the window would report, such as 1 for
 // client and 2 for caption.
-return ((IntPtr)SendMessage(this.Handle, 132, IntPtr.Zero, (IntPtr)position)).ToInt32();
+return SendMessage(Handle, 132, IntPtr.Zero, (IntPtr)position).ToInt32();
 }
 
 private object CaptionGeometry()
@@ -93,14 +93,14 @@ Func<Point, int> bannerHit = point =>
 {
 Point screen = copyrightBanner.PointToScreen(point);
 int position = (ushort)screen.Y << 16 | (ushort)screen.X;
-return ((IntPtr)SendMessage(copyrightBanner.Handle, 132, IntPtr.Zero, (IntPtr)position)).ToInt32();
+return SendMessage(copyrightBanner.Handle, 132, IntPtr.Zero, (IntPtr)position).ToInt32();
 };
 // A note no wider than the link is treated as draggable without probing, since there is no
 // separate note area to test.
 bool noteDraggable = note.Width <= link.Width || CaptionHit(new Point(note.Left, copyrightBanner.Height / 2)) == 2;
 return new
 {
-width = this.Width,
+width = Width,
 windowState = WindowState.ToString(),
 titleRight = title.Right,
 buttonsLeft = buttons.Left,
@@ -129,7 +129,7 @@ private void DownloadStarting(object sender, CoreWebView2DownloadStartingEventAr
 CoreWebView2Deferral deferral = e.GetDeferral();
 // Handled suppresses the browser's own download UI so only the native dialog is shown.
 e.Handled = true;
-this.BeginInvoke(new Action(() =>
+BeginInvoke(new Action(() =>
 {
 try
 {
@@ -163,7 +163,7 @@ return;
 }
 if (e.DownloadOperation.State == CoreWebView2DownloadState.Interrupted)
 {
-status.Text = string.Concat("Export interrupted: ", e.DownloadOperation.InterruptReason);
+status.Text = "Export interrupted: " + e.DownloadOperation.InterruptReason;
 AppendNativeActivity("Export interrupted", new { reason = e.DownloadOperation.InterruptReason.ToString() });
 }
 };
@@ -203,7 +203,7 @@ status.Text = "Could not open link: " + ex.Message;
 private void Fail(string message)
 {
 // Runs at most once per startup; later failures, or calls after disposal, do nothing.
-if (startupFailed || this.IsDisposed)
+if (startupFailed || IsDisposed)
 {
 return;
 }
@@ -225,7 +225,7 @@ Close();
 return;
 }
 view.Visible = false;
-recoveryPanel = new Panel { Dock = DockStyle.Fill, BackColor = this.BackColor, Padding = new Padding(28) };
+recoveryPanel = new Panel { Dock = DockStyle.Fill, BackColor = BackColor, Padding = new Padding(28) };
 FlowLayoutPanel layout = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
 Label text = new Label { AutoSize = true, MaximumSize = new Size(Math.Max(400, ClientSize.Width - 80), 0), Text = "VASIP 2 could not finish starting.\n\n" + message + "\n\nYour saved project and session have not been reset. Startup details are in " + startupLog };
 Button retry = new Button { AutoSize = true, Text = "Retry display", Font = interfaceFont };
@@ -233,12 +233,12 @@ retry.Click += async delegate { await RetryReadyDisplayAsync(); };
 layout.Controls.Add(text);
 layout.Controls.Add(retry);
 recoveryPanel.Controls.Add(layout);
-this.Controls.Add(recoveryPanel);
+Controls.Add(recoveryPanel);
 // Index 0 brings the panel to the front of the z-order, above the hidden view.
-this.Controls.SetChildIndex(recoveryPanel, 0);
+Controls.SetChildIndex(recoveryPanel, 0);
 }
 
-private async void VerifyShellClicked(object param0, EventArgs param1)
+private async void VerifyShellClicked(object sender, EventArgs e)
 {
 try
 {
@@ -274,8 +274,7 @@ catch (Exception ex)
 {
 Fail("Shell verification failed: " + (ex.Message ?? ""));
 }
-}
-;
+};
 view.VisibleChanged += shown;
 await ClickControl("credits");
 await VerifyCaption();
@@ -298,22 +297,22 @@ Fail("Shell verification failed: " + (ex.Message ?? ""));
 }
 }
 
-private void ExitClicked(object param0, EventArgs param1)
+private void ExitClicked(object sender, EventArgs e)
 {
-this.Close();
+Close();
 }
 
-private void HomeClicked(object param0, EventArgs param1)
+private void HomeClicked(object sender, EventArgs e)
 {
-this.Navigate("https://vasip2.local/app/VASIP-2.html");
+Navigate(Home);
 }
 
-private async void SaveProjectClicked(object param0, EventArgs param1)
+private async void SaveProjectClicked(object sender, EventArgs e)
 {
 try
 {
 // Saving does nothing until the display has been verified.
-if (this.verified)
+if (verified)
 {
 using (SaveFileDialog dialog = new SaveFileDialog())
 {
@@ -328,10 +327,10 @@ return;
 }
 // The stored value is read twice; a literal JSON null is passed through as null, otherwise the
 // returned JSON string is unwrapped and then parsed as an object.
-object reply = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>((await view.ExecuteScriptAsync("localStorage.getItem('vasip2_shared_v1')") == "null") ? "null" : json.Deserialize<string>(await view.ExecuteScriptAsync("localStorage.getItem('vasip2_shared_v1')")));
+object shared = json.Deserialize<Dictionary<string, object>>((await view.ExecuteScriptAsync("localStorage.getItem('vasip2_shared_v1')") == "null") ? "null" : json.Deserialize<string>(await view.ExecuteScriptAsync("localStorage.getItem('vasip2_shared_v1')")));
 // Native session files are embedded only while the session is enabled; otherwise "native" is an
 // empty object.
-string value = json.Serialize(new { schema = 1, shared = reply, application = new System.Collections.Generic.Dictionary<string, string>
+string project = json.Serialize(new { schema = 1, shared, application = new Dictionary<string, string>
 {
 {
 "application",
@@ -341,7 +340,7 @@ string value = json.Serialize(new { schema = 1, shared = reply, application = ne
 "version",
 "2.0.21"
 }
-}, native = sessionEnabled ? new System.Collections.Generic.Dictionary<string, object>
+}, native = sessionEnabled ? new Dictionary<string, object>
 {
 {
 "stepOne",
@@ -355,8 +354,8 @@ ReadJsonFile(Path.Combine(Path.GetDirectoryName(sessionFile), "model-projects.js
 "activity",
 ReadJsonFile(Path.Combine(Path.GetDirectoryName(sessionFile), "activity-manifest.json"))
 }
-} : new System.Collections.Generic.Dictionary<string, object>() });
-File.WriteAllText(dialog.FileName, value);
+} : new Dictionary<string, object>() });
+File.WriteAllText(dialog.FileName, project);
 status.Text = "Saved " + Path.GetFileName(dialog.FileName);
 return;
 }
@@ -369,23 +368,23 @@ return;
 }
 }
 
-private void ZoomInClicked(object param0, EventArgs param1)
+private void ZoomInClicked(object sender, EventArgs e)
 {
 // Each step changes zoom by 0.1, clamped to the range 0.6 to 2.
 view.ZoomFactor = Math.Min(2, view.ZoomFactor + 0.1);
 }
 
-private void ZoomOutClicked(object param0, EventArgs param1)
+private void ZoomOutClicked(object sender, EventArgs e)
 {
 view.ZoomFactor = Math.Max(0.6, view.ZoomFactor - 0.1);
 }
 
-private void ResetZoomClicked(object param0, EventArgs param1)
+private void ResetZoomClicked(object sender, EventArgs e)
 {
 view.ZoomFactor = 1;
 }
 
-private async void CopyGraphClicked(object param0, EventArgs param1)
+private async void CopyGraphClicked(object sender, EventArgs e)
 {
 try
 {
@@ -397,7 +396,7 @@ status.Text = "Could not copy graph: " + (ex.Message ?? "");
 }
 }
 
-private async void CopyReportClicked(object param0, EventArgs param1)
+private async void CopyReportClicked(object sender, EventArgs e)
 {
 try
 {
@@ -409,7 +408,7 @@ status.Text = "Could not copy report: " + (ex.Message ?? "");
 }
 }
 
-private async void PrintGraphClicked(object param0, EventArgs param1)
+private async void PrintGraphClicked(object sender, EventArgs e)
 {
 try
 {
@@ -421,7 +420,7 @@ status.Text = "Could not print graph: " + (ex.Message ?? "");
 }
 }
 
-private void ExportActivityClicked(object param0, EventArgs param1)
+private void ExportActivityClicked(object sender, EventArgs e)
 {
 try
 {
@@ -433,36 +432,36 @@ status.Text = "Could not export activity: " + (ex.Message ?? "");
 }
 }
 
-private void GuideClicked(object param0, EventArgs param1)
+private void GuideClicked(object sender, EventArgs e)
 {
-this.Navigate("https://vasip2.local/app/guide.html");
+Navigate("https://vasip2.local/app/guide.html");
 }
 
-private void AboutClicked(object param0, EventArgs param1)
+private void AboutClicked(object sender, EventArgs e)
 {
-VasiDialogs.Show(this, ((("VASIP 2 · version 2.0.21\n\n" + "S-curves, site index, thinning age and conditional error envelopes, based on the S-curves workspace of VasiPred 3.0.19.\n\n") + "Drag the reference point to update predictions. Only global parameters vary; the entered measurement error stays fixed at every level.\n\n") + "The initial S-curves setup is transferred from VasiPred when available. Your VASIP 2 session is then saved independently. Save project creates a named copy."), "About VASIP 2", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+VasiDialogs.Show(this, "VASIP 2 · version 2.0.21\n\n" + "S-curves, site index, thinning age and conditional error envelopes, based on the S-curves workspace of VasiPred 3.0.19.\n\n" + "Drag the reference point to update predictions. Only global parameters vary; the entered measurement error stays fixed at every level.\n\n" + "The initial S-curves setup is transferred from VasiPred when available. Your VASIP 2 session is then saved independently. Save project creates a named copy.", "About VASIP 2", MessageBoxButtons.OK, MessageBoxIcon.Information);
 }
 
-private void StartupTimerTick(object param0, EventArgs param1)
+private void StartupTimerTick(object sender, EventArgs e)
 {
 startupTimer.Stop();
 // The timer fires once; a display that verified in time is left alone.
-if (!this.verified)
+if (!verified)
 {
 Fail("The desktop engine did not finish loading within 45 seconds.");
 }
 }
 
-private async void RunActionVerification(object param0, EventArgs param1)
+private async void RunActionVerification(object sender, EventArgs e)
 {
 try
 {
-object local = (verificationPath != null) ? json.DeserializeObject(await view.ExecuteScriptAsync("window.__vasip2VerifyActions()")) : null;
+object actions = (verificationPath != null) ? json.DeserializeObject(await view.ExecuteScriptAsync("window.__vasip2VerifyActions()")) : null;
 // Outside a verification run the check counts as passing without calling the page.
-bool value = (local != null) || verificationPath == null;
+bool ok = (actions != null) || verificationPath == null;
 if (verificationPath != null)
 {
-File.WriteAllText(verificationPath, json.Serialize(new { ok = value, actions = (local != null) ? local : 0 }));
+File.WriteAllText(verificationPath, json.Serialize(new { ok, actions = (actions != null) ? actions : 0 }));
 }
 status.Text = "Ready";
 }
@@ -472,28 +471,28 @@ status.Text = "Verification could not run: " + (ex.Message ?? "");
 }
 }
 
-private void WindowShown(object param0, EventArgs param1)
+private void WindowShown(object sender, EventArgs e)
 {
-if (this.startMinimized)
+if (startMinimized)
 {
-this.WindowState = FormWindowState.Minimized;
+WindowState = FormWindowState.Minimized;
 }
 }
 
-private void WindowClosed(object param0, FormClosedEventArgs param1)
+private void WindowClosed(object sender, FormClosedEventArgs e)
 {
-this.startupTimer.Dispose();
-this.view.Dispose();
-this.interfaceFont.Dispose();
+startupTimer.Dispose();
+view.Dispose();
+interfaceFont.Dispose();
 }
 
-private void FirstNavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs e)
+private void NavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs e)
 {
 if (Uri.TryCreate(e.Uri, UriKind.Absolute, out Uri uri) && uri.Scheme == "https" && uri.Host == "vasip2.local")
 {
 // A user-initiated move away from the main page while a verified session is active is cancelled
 // and sent through Navigate, so the app's own navigation path handles it.
-if (sessionEnabled && verified && e.IsUserInitiated && view.Source.AbsoluteUri == "https://vasip2.local/app/VASIP-2.html" && e.Uri != "https://vasip2.local/app/VASIP-2.html")
+if (sessionEnabled && verified && e.IsUserInitiated && view.Source.AbsoluteUri == Home && e.Uri != Home)
 {
 e.Cancel = true;
 Navigate(e.Uri);
@@ -530,7 +529,7 @@ OpenExternal(e.Uri);
 
 private void ProcessFailed(object sender, CoreWebView2ProcessFailedEventArgs e)
 {
-LogStartup(string.Concat("Display process failed: ", e.ProcessFailedKind));
+LogStartup("Display process failed: " + e.ProcessFailedKind);
 verified = false;
 // The counter is incremented on every failure, so only the first renderer exit is retried with a
 // reload; later failures, and other failure kinds, go to Fail.
