@@ -52,9 +52,8 @@ internal sealed partial class Vasip2Window : Form {
         frames.Add(CaptionGeometry());
         await copyrightBanner.ActivateCitation();
         bool citationLink = await Script("VasipWorkspace.view", 5000) == json.Serialize("cite");
-        string beforeReset = scene;
         string afterReset = await Script("JSON.stringify(VasiSession.capture())", 5000);
-        bool reset = beforeReset == afterReset;
+        bool reset = scene == afterReset;
         bool clean = frames.All(IsCleanFrame);
         // The report is accepted only when every check passes.
         bool accepted = clean && wideMaximizable && maximized && minimized && restored && noDesktopTaskbar && reset && citationLink;

@@ -18,5 +18,4 @@ internal sealed partial class Vasip2Window : Form {
         var row = json.Deserialize<Dictionary<string, object>>(json.Serialize(item));
         return new[] {"noteCentered", "noteFits", "buttonsReady", "linkClickable", "titleDraggable", "bannerTitleTransparent", "bannerLinkClickable", "noteDraggable"}.All(key => Convert.ToBoolean(row[key]));
     }
-    private static bool dx(bool value) { return value; }
 }

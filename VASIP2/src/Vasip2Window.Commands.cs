@@ -22,7 +22,7 @@ internal sealed partial class Vasip2Window : Form {
     if(recoveryPanel!=null){Controls.Remove(recoveryPanel);recoveryPanel.Dispose();recoveryPanel=null;}
     Controls.Remove(view); view.Dispose();
     // The new view is placed at child index 0 so it stays in front of the other docked controls.
-    var fresh=new WebView2{Dock=DockStyle.Fill};view=fresh;Controls.Add(view);Controls.SetChildIndex(view,0);
+    view=new WebView2{Dock=DockStyle.Fill};Controls.Add(view);Controls.SetChildIndex(view,0);
     status.Text="Restarting display…";await InitializeWebView();
   }
   async Task RecordNativeAction(string label) {
@@ -66,8 +66,7 @@ internal sealed partial class Vasip2Window : Form {
       using(SaveFileDialog dialog=new SaveFileDialog()){dialog.Title="Save graph as PDF";dialog.Filter="PDF document|*.pdf";dialog.DefaultExt="pdf";dialog.FileName="vasip2-graph.pdf";dialog.OverwritePrompt=true;
         if(dialog.ShowDialog(this)!=DialogResult.OK) return;
       var settings=view.CoreWebView2.Environment.CreatePrintSettings();settings.ShouldPrintBackgrounds=true;settings.ShouldPrintHeaderAndFooter=false;
-        var label=status;
-        label.Text=await view.CoreWebView2.PrintToPdfAsync(dialog.FileName,settings)?"Graph PDF saved":"Graph PDF could not be saved";
+        status.Text=await view.CoreWebView2.PrintToPdfAsync(dialog.FileName,settings)?"Graph PDF saved":"Graph PDF could not be saved";
       }
     } catch(Exception ex){status.Text="Graph print failed: "+ex.Message;}
   }
@@ -95,7 +94,7 @@ internal sealed partial class Vasip2Window : Form {
     } catch(Exception ex){status.Text=ex.Message;}
   }
   class ReportImageCollector {
-    public string images;public int imageCount;
+    public string folder;public int imageCount;
   public string SaveImage(Match match){
       // The count is raised before validation, so a rejected fourth image still counts toward the
       // limit of three.
@@ -107,7 +106,7 @@ internal sealed partial class Vasip2Window : Form {
       // Files are named by the lowercase hex SHA-256 of their bytes, so identical graphs share one
       // file and an existing file is not rewritten.
       string hash;using(var sha=SHA256.Create()) hash=BitConverter.ToString(sha.ComputeHash(data)).Replace("-","").ToLowerInvariant();
-      string path=Path.Combine(images,hash+".png");
+      string path=Path.Combine(folder,hash+".png");
       if(!File.Exists(path)) File.WriteAllBytes(path,data);
       return "src=\""+new Uri(path).AbsoluteUri+"\"";
     }

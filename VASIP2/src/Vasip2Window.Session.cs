@@ -388,7 +388,7 @@ internal sealed partial class Vasip2Window : Form
         // with closingSession set, which skips saving, as after a failed start. A save that fails
         // leaves the window open with the reason, and the next close goes without saving. A hidden
         // window skips saving.
-        if (!sessionEnabled || Visible == false || closingSession) return;
+        if (!sessionEnabled || !Visible || closingSession) return;
         e.Cancel = true;
         if (saveOnCloseRunning) return;
         saveOnCloseRunning = true;
@@ -465,7 +465,7 @@ internal sealed partial class Vasip2Window : Form
         foreach (Control control in Controls)
         {
             // The WebView2 control is skipped and keeps its own styling.
-            if (control is Microsoft.Web.WebView2.WinForms.WebView2) continue;
+            if (control is WebView2) continue;
             control.Font = interfaceFont;
             control.BackColor = paper;
             control.ForeColor = ink;
@@ -519,13 +519,13 @@ internal sealed partial class Vasip2Window : Form
     {
         status.Text = "Starting VASIP-2";
         LogStartup("Initialize start");
-        Directory.CreateDirectory(root);
+        Directory.CreateDirectory(ProfileDirectory);
         // These browser arguments turn off background networking, updates, sync, extensions and
         // first-run screens for this embedded profile.
         var options = new CoreWebView2EnvironmentOptions("--disable-search-engine-choice-screen");
         options.AdditionalBrowserArguments += " --disable-background-networking --disable-component-update --disable-default-apps --disable-sync --disable-extensions --safebrowsing-disable-download-protection --no-first-run";
         options.ScrollBarStyle = CoreWebView2ScrollbarStyle.FluentOverlay;
-        var environment = await CoreWebView2Environment.CreateAsync(WebView2Guard.FindRuntime(), root, options);
+        var environment = await CoreWebView2Environment.CreateAsync(WebView2Guard.FindRuntime(), ProfileDirectory, options);
         await view.EnsureCoreWebView2Async(environment);
         LogStartup("WebView2 initialised");
         view.CoreWebView2.Settings.AreDevToolsEnabled = false;
@@ -534,7 +534,7 @@ internal sealed partial class Vasip2Window : Form
         view.CoreWebView2.Settings.IsStatusBarEnabled = false;
         // The application folder is served under the virtual host. Deny blocks other origins from
         // loading these resources.
-        view.CoreWebView2.SetVirtualHostNameToFolderMapping("vasip2.local", appDirectory, CoreWebView2HostResourceAccessKind.Deny);
+        view.CoreWebView2.SetVirtualHostNameToFolderMapping("vasip2.local", contentRoot, CoreWebView2HostResourceAccessKind.Deny);
         // For editable, selected or link targets this leaves the menu alone, and opens the
         // download dialog only when VasipNavigationPolicy allows the link. Every other target gets
         // just "Copy graph", which runs only while the graph tab is enabled.
@@ -735,7 +735,7 @@ internal sealed partial class Vasip2Window : Form
                 // record means none of the batch is written.
                 if (entries.Length < 1 || entries.Length > 100)
                     throw new InvalidDataException("Invalid activity batch size.");
-                var lines = new System.Text.StringBuilder();
+                var lines = new StringBuilder();
                 foreach (object raw in entries)
                 {
                     var entry = (Dictionary<string, object>)raw;

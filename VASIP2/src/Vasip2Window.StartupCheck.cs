@@ -72,7 +72,7 @@ if(!Convert.ToBoolean(checks["ready"])){Fail("The S-curves interface failed an i
         // Each pending request is cleared before it runs, so a reload during the awaited call
         // cannot run it twice.
         if(pendingControl!=null){string control=pendingControl;pendingControl=null;await ClickControl(control);}
-        if(pendingImport!=null){string path=pendingImport;pendingImport=null;await Import(path);}
+        if(pendingImport!=null){string kind=pendingImport;pendingImport=null;await Import(kind);}
         // A session error takes priority over every ready message; the restored note appears only
         // when saving is on and a session was actually restored.
         status.Text=Convert.ToString(checks["sessionError"])!=""?Convert.ToString(checks["sessionError"]):sessionEnabled?"Ready — "+(Convert.ToBoolean(checks["sessionRestored"])?"last session restored · ":"")+"changes saved automatically on this computer":"Ready — diagnostic instance";

@@ -10,11 +10,10 @@ using System.Windows.Forms;
 internal sealed partial class Vasip2Window : Form
 {
     /// <summary>
-    /// The display profile and the folder served under the virtual host: --profile-dir when given,
-    /// otherwise the per-user profile beside the saved session.
+    /// The display profile: --profile-dir when given, otherwise the per-user profile in the app's
+    /// data folder.
     /// </summary>
-    private string root { get { return profileFolder ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VASIP2", "WebView2"); } }
-    private string appDirectory { get { return contentRoot; } }
+    private string ProfileDirectory { get { return profileFolder ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VASIP2", "WebView2"); } }
 
     /// <summary>
     /// Runs one workspace command through the page's native bridge. The answer is the script's
@@ -57,14 +56,14 @@ internal sealed partial class Vasip2Window : Form
             string text = Convert.ToString(message["text"]);
             // The report's PNG data images become files beside the session, so the clipboard HTML
             // stays small and other programs can read the pictures.
-            var images = new ReportImageCollector { images = Path.Combine(Path.GetDirectoryName(sessionFile), "report-images") };
-            Directory.CreateDirectory(images.images);
-            string html = Regex.Replace(Convert.ToString(message["html"]), "src=\"data:image/png;base64,([A-Za-z0-9+/=]+)\"", images.SaveImage);
+            var collector = new ReportImageCollector { folder = Path.Combine(Path.GetDirectoryName(sessionFile), "report-images") };
+            Directory.CreateDirectory(collector.folder);
+            string html = Regex.Replace(Convert.ToString(message["html"]), "src=\"data:image/png;base64,([A-Za-z0-9+/=]+)\"", collector.SaveImage);
             var data = new DataObject();
             data.SetData(DataFormats.Html, ClipboardHtml(html));
             data.SetData(DataFormats.UnicodeText, text);
             Clipboard.SetDataObject(data, true);
-            view.CoreWebView2.PostWebMessageAsJson(json.Serialize(new { type = "copy-report-result", requestId, ok = true, images = images.imageCount }));
+            view.CoreWebView2.PostWebMessageAsJson(json.Serialize(new { type = "copy-report-result", requestId, ok = true, images = collector.imageCount }));
             status.Text = "Report copied to clipboard";
         }
         catch (Exception ex)
