@@ -1,6 +1,14 @@
-sealed partial class Vasip2Window : System.Windows.Forms.Form
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+internal sealed partial class Vasip2Window : Form
 {
-    async System.Threading.Tasks.Task VerifyGraphExports(System.Collections.Generic.Dictionary<string, object> checks)
+    async Task VerifyGraphExports(Dictionary<string, object> checks)
     {
         // The setup is captured before any control is changed so the final restore can put the
         // user's own choices back after the exports.
@@ -9,7 +17,7 @@ sealed partial class Vasip2Window : System.Windows.Forms.Form
             const $=id=>document.getElementById(id),sameRow=(a,b)=>Math.abs($(a).getBoundingClientRect().top-$(b).getBoundingClientRect().top)<1;
             return {fourGraphDesigns:document.querySelectorAll('[data-graph-design]').length===4,noAboveGraphMenu:!document.querySelector('.graph-options'),parameterSourceSpeciesPaired:sameRow('dataset','species'),confidenceAlgorithmPaired:sameRow('seFactor','uncertaintyMethod'),sourcesStepPaired:sameRow('band','tableStep'),controlHints:!!$('seFactor').title&&!!$('uncertaintyMethod').title};
         })()", 5000);
-        var parsed = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(layout);
+        var parsed = json.Deserialize<Dictionary<string, object>>(layout);
         // Layout results are merged into the caller's dictionary, so a key already present is
         // overwritten.
         foreach (var entry in parsed) checks[entry.Key] = entry.Value;
@@ -25,7 +33,7 @@ sealed partial class Vasip2Window : System.Windows.Forms.Form
             // print sheet is prepared in the chosen theme.
             await Script("document.getElementById('graphExplanation').checked=false;document.getElementById('errorUnits').value=" + json.Serialize(pair[0]) + ";document.getElementById('graphMode').value='deviations';document.getElementById('graphMode').dispatchEvent(new Event('change',{bubbles:true}));VasipWorkspace.preparePrint(" + json.Serialize(pair[1]) + ")", 5000);
             var prefix = workspaceVerificationPath + "." + pair[0] + "-" + pair[1];
-            System.IO.File.WriteAllText(prefix + ".svg", json.Deserialize<string>(await Script("document.getElementById('graphPrintSheet').innerHTML", 5000)));
+            File.WriteAllText(prefix + ".svg", json.Deserialize<string>(await Script("document.getElementById('graphPrintSheet').innerHTML", 5000)));
             var settings = view.CoreWebView2.Environment.CreatePrintSettings();
             settings.ShouldPrintBackgrounds = true;
             settings.ShouldPrintHeaderAndFooter = false;
@@ -42,20 +50,20 @@ sealed partial class Vasip2Window : System.Windows.Forms.Form
         // completion.
         checks["rasterError"] = json.Deserialize<string>(await Script("window.__rasterError", 5000));
         checks["rasterCompleted"] = (bool)checks["rasterCompleted"] && (string)checks["rasterError"] == "";
-        var rasters = json.Deserialize<System.Collections.Generic.Dictionary<string, string>>(await Script("window.__rasters", 5000));
+        var rasters = json.Deserialize<Dictionary<string, string>>(await Script("window.__rasters", 5000));
         foreach (var format in new[] { "png", "jpeg" })
         {
             var ok = false;
             if (rasters != null && rasters.ContainsKey(format))
             {
                 // Only the part after the first comma of the data URL is base64 image data.
-                var bytes = System.Convert.FromBase64String(rasters[format].Substring(rasters[format].IndexOf(',') + 1));
-                using (var stream = new System.IO.MemoryStream(bytes))
-                using (var image = System.Drawing.Image.FromStream(stream))
-                    ok = image.Width == 1600 && image.RawFormat.Guid == (format == "png" ? System.Drawing.Imaging.ImageFormat.Png.Guid : System.Drawing.Imaging.ImageFormat.Jpeg.Guid);
+                var bytes = Convert.FromBase64String(rasters[format].Substring(rasters[format].IndexOf(',') + 1));
+                using (var stream = new MemoryStream(bytes))
+                using (var image = Image.FromStream(stream))
+                    ok = image.Width == 1600 && image.RawFormat.Guid == (format == "png" ? ImageFormat.Png.Guid : ImageFormat.Jpeg.Guid);
                 // The bytes are saved whether or not the width and format check passed; a JPEG is
                 // written with the .jpg extension.
-                System.IO.File.WriteAllBytes(workspaceVerificationPath + ".saved." + (format == "jpeg" ? "jpg" : format), bytes);
+                File.WriteAllBytes(workspaceVerificationPath + ".saved." + (format == "jpeg" ? "jpg" : format), bytes);
             }
             checks["save" + format.ToUpperInvariant()] = ok;
         }
