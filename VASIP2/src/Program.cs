@@ -26,7 +26,7 @@ internal static class Program
         var verify = args.Any(
             arg => arg.StartsWith("--verify", StringComparison.Ordinal) ||
                 arg == "--session-file");
-        using (var instance = new Mutex(false, @"Local\Galritro.VASIP2.SCurves"))
+        using (var instance = new Mutex(false, @"Local\" + AppId))
         {
             var owned = verify;
             if (!verify)

@@ -71,7 +71,7 @@ internal static class VasiDialogs
                 ReadOnly = true,
                 BorderStyle = BorderStyle.None,
                 BackColor = System.Drawing.SystemColors.Control,
-                ForeColor = icon == MessageBoxIcon.Hand ? System.Drawing.Color.Firebrick : System.Drawing.SystemColors.ControlText,
+                ForeColor = icon == MessageBoxIcon.Error ? System.Drawing.Color.Firebrick : System.Drawing.SystemColors.ControlText,
                 DetectUrls = false,
                 TabStop = false,
                 ScrollBars = RichTextBoxScrollBars.Vertical
