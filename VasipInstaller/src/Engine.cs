@@ -74,7 +74,7 @@ internal static class Engine {
                 catch(Win32Exception) { throw new IOException("Cannot check a running VASIP 2 process. Close VASIP 2 and try again."); }
             }
             if(!running) return;
-        } while(!silent && System.Windows.Forms.MessageBox.Show("Close VASIP 2 running from this folder, then choose Retry.",Title,System.Windows.Forms.MessageBoxButtons.RetryCancel,System.Windows.Forms.MessageBoxIcon.Asterisk)==System.Windows.Forms.DialogResult.Retry);
+        } while(!silent && System.Windows.Forms.MessageBox.Show("Close VASIP 2 running from this folder, then choose Retry.",Title,System.Windows.Forms.MessageBoxButtons.RetryCancel,System.Windows.Forms.MessageBoxIcon.Information)==System.Windows.Forms.DialogResult.Retry);
         throw new IOException("VASIP 2 is running from the target folder.");
     }
     /// <summary>
@@ -90,7 +90,7 @@ internal static class Engine {
         Paths.ValidateTarget(o); Prerequisites.Check(o); CheckRunning(o.Folder,o.Silent);
         // Setup copies itself as the uninstaller into the folder, so running from inside it would
         // overwrite or roll back the running image.
-        bool inside=Paths.Within(Self,o.Folder); if(inside) throw new IOException("Run setup from outside the target folder.");
+        if(Paths.Within(Self,o.Folder)) throw new IOException("Run setup from outside the target folder.");
         var existing=ReadRecord(o.Folder,false); if(existing!=null && existing.UninstallKey!=o.Key) throw new IOException("The target uses a different uninstall key.");
         // A non-empty folder without a record needs /Force or an interactive Yes; silent mode
         // without /Force always stops here.

@@ -86,10 +86,10 @@ internal static class Program {
                 // A worker must be an uninstall, live in the temp folder and be outside the
                 // install folder; any other combination is refused.
                 if(!Options.Uninstall || Paths.Within(Self,Options.Folder) || !Paths.Within(Self,Path.GetTempPath())) throw new IOException("Invalid uninstall worker location.");
-                { using(var parent=Process.GetProcessById(Options.WorkerParent)) if(Hash(Image(parent))!=Hash(Self)) throw new IOException("The uninstall worker does not have a matching setup parent."); }
+                using(var parent=Process.GetProcessById(Options.WorkerParent)) if(Hash(Image(parent))!=Hash(Self)) throw new IOException("The uninstall worker does not have a matching setup parent.");
                 Engine.Uninstall(Options); return 0;
             }
-            using(var mutex=new Mutex(false,"Local\\Galritro.VASIP2.Setup")) {
+            using(var mutex=new Mutex(false,"Local\\"+ProductId)) {
                 // An abandoned mutex still counts as owned, so a crashed earlier run does not
                 // block setup forever.
                 bool owned; try { owned=mutex.WaitOne(0); } catch(AbandonedMutexException) { owned=true; }

@@ -33,7 +33,7 @@ namespace VasipInstaller
 		public string UninstallKey { get; set; }
 	}
 
-	// MARK: command line
+	// Command line
 	internal sealed class Options
 	{
 		internal bool Silent, NoShortcuts, NoDesktop, NoLaunch, Force, Uninstall, DesktopRequested;
@@ -76,7 +76,7 @@ namespace VasipInstaller
 				if (equals >= 0 && new[] { "/s", "/noshortcuts", "/nodesktop", "/desktop", "/nolaunch", "/force", "/uninstall" }.Contains(name))
 					throw new ArgumentException("Unexpected value for " + name);
 			}
-			if (Path.GetFileName(Program.Self).Equals("Uninstall VASIP 2.exe", StringComparison.OrdinalIgnoreCase))
+			if (Path.GetFileName(Program.Self).Equals(Program.Uninstaller, StringComparison.OrdinalIgnoreCase))
 			{
 				o.Uninstall = true;
 				// An explicit /d still wins, so the uninstaller can be pointed at another folder.
@@ -254,12 +254,12 @@ namespace VasipInstaller
 			Program.Log(message);
 			// Silent setup logs the warning and continues; interactive setup throws unless the
 			// user chooses OK.
-			if (!o.Silent && MessageBox.Show(message + "\r\n\r\nContinue setup?", "VASIP 2.0.21 Setup", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK)
+			if (!o.Silent && MessageBox.Show(message + "\r\n\r\nContinue setup?", Program.Title, MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK)
 				throw new OperationCanceledException("Setup cancelled at prerequisite warning.");
 		}
 	}
 
-	// MARK: user state preservation and transactions
+	// User state preservation and transactions
 	internal sealed class RegistrySnapshot
 	{
 		private readonly string name;
@@ -268,7 +268,7 @@ namespace VasipInstaller
 		private readonly Dictionary<string, RegistryValueKind> kinds = new Dictionary<string, RegistryValueKind>();
 		internal RegistrySnapshot(string keyName)
 		{
-			name = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + keyName;
+			name = Program.RegistryPath + keyName;
 			using (RegistryKey key = Registry.CurrentUser.OpenSubKey(name))
 			{
 				existed = key != null;
