@@ -60,12 +60,12 @@ internal sealed partial class Vasip2Window : Form {
   async Task PrintGraph(Dictionary<string,object> message) {
     try {
       string action=Convert.ToString(message["action"]),theme=Convert.ToString(message["theme"]);
-    if(!new[]{"dark","light","blue","contrast"}.Contains(theme)) throw new InvalidDataException("Invalid print appearance.");
+      if(!new[]{"dark","light","blue","contrast"}.Contains(theme)) throw new InvalidDataException("Invalid print appearance.");
       if(action=="print"){view.CoreWebView2.ShowPrintUI();return;}
       if(action!="pdf") throw new InvalidDataException("Invalid graph print command.");
       using(SaveFileDialog dialog=new SaveFileDialog()){dialog.Title="Save graph as PDF";dialog.Filter="PDF document|*.pdf";dialog.DefaultExt="pdf";dialog.FileName="vasip2-graph.pdf";dialog.OverwritePrompt=true;
         if(dialog.ShowDialog(this)!=DialogResult.OK) return;
-      var settings=view.CoreWebView2.Environment.CreatePrintSettings();settings.ShouldPrintBackgrounds=true;settings.ShouldPrintHeaderAndFooter=false;
+        var settings=view.CoreWebView2.Environment.CreatePrintSettings();settings.ShouldPrintBackgrounds=true;settings.ShouldPrintHeaderAndFooter=false;
         status.Text=await view.CoreWebView2.PrintToPdfAsync(dialog.FileName,settings)?"Graph PDF saved":"Graph PDF could not be saved";
       }
     } catch(Exception ex){status.Text="Graph print failed: "+ex.Message;}
@@ -95,7 +95,7 @@ internal sealed partial class Vasip2Window : Form {
   }
   class ReportImageCollector {
     public string folder;public int imageCount;
-  public string SaveImage(Match match){
+    public string SaveImage(Match match){
       // The count is raised before validation, so a rejected fourth image still counts toward the
       // limit of three.
       if(++imageCount>3) throw new InvalidDataException("Too many report graphs.");

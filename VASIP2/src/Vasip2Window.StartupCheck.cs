@@ -47,20 +47,20 @@ internal sealed partial class Vasip2Window : Form {
                 if(window.vasiSessionDisabled)checks.ready=checks.ready&&checks.graph&&checks.noError&&checks.envelopeLevels.join(',')==='3,2,1';
                 return checks;
             })()",5000);
-// The script returns its object as JSON text, so it is parsed here before the native checks are
-// added to the same dictionary that gets written out.
-var checks=json.Deserialize<Dictionary<string,object>>(checkJson);
-checks["nativeMenuOrder"]=MainMenuStrip.Items.Cast<ToolStripItem>().Select(item=>item.Text.Replace("&","")).ToArray();
-checks["nativeMenuFontPoints"]=MainMenuStrip.Font.SizeInPoints;
-checks["nativeStatusFontPoints"]=status.Font.SizeInPoints;
-// Readiness needs both the page checks and the native side: menu and status fonts at exactly 12
-// points and the top menu in the order File, View, Export, Import, Help with access-key ampersands
-// removed.
-checks["ready"]=Convert.ToBoolean(checks["ready"])&&MainMenuStrip.Font.SizeInPoints==12f&&status.Font.SizeInPoints==12f&&String.Join("|",(string[])checks["nativeMenuOrder"])=="File|View|Export|Import|Help";
-// The check file is written only on the first verified load, and before the ready test, so a
-// failing run still leaves its results on disk.
-if(!verified&&verificationPath!=null)File.WriteAllText(verificationPath,json.Serialize(checks));
-if(!Convert.ToBoolean(checks["ready"])){Fail("The S-curves interface failed an initial application check.");return;}
+        // The script returns its object as JSON text, so it is parsed here before the native checks are
+        // added to the same dictionary that gets written out.
+        var checks=json.Deserialize<Dictionary<string,object>>(checkJson);
+        checks["nativeMenuOrder"]=MainMenuStrip.Items.Cast<ToolStripItem>().Select(item=>item.Text.Replace("&","")).ToArray();
+        checks["nativeMenuFontPoints"]=MainMenuStrip.Font.SizeInPoints;
+        checks["nativeStatusFontPoints"]=status.Font.SizeInPoints;
+        // Readiness needs both the page checks and the native side: menu and status fonts at exactly 12
+        // points and the top menu in the order File, View, Export, Import, Help with access-key ampersands
+        // removed.
+        checks["ready"]=Convert.ToBoolean(checks["ready"])&&MainMenuStrip.Font.SizeInPoints==12f&&status.Font.SizeInPoints==12f&&String.Join("|",(string[])checks["nativeMenuOrder"])=="File|View|Export|Import|Help";
+        // The check file is written only on the first verified load, and before the ready test, so a
+        // failing run still leaves its results on disk.
+        if(!verified&&verificationPath!=null)File.WriteAllText(verificationPath,json.Serialize(checks));
+        if(!Convert.ToBoolean(checks["ready"])){Fail("The S-curves interface failed an initial application check.");return;}
         // The chart markup goes beside the check file with an added ".svg" extension; an empty
         // string is written when no chart is drawn.
         if(verificationPath!=null){string screenSvg=json.Deserialize<string>(await Script("document.querySelector('#chart svg')?.outerHTML||''",5000));File.WriteAllText(verificationPath+".svg",screenSvg);}
